@@ -11,7 +11,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using AITradeController.Models;
 using AITradeController.Services;
-using AITradeController.ViewModels.Pages;
 using AITradeController.Views.Dialogs;
 using MaterialDesignThemes.Wpf;
 using CommunityToolkit.Mvvm.ComponentModel;

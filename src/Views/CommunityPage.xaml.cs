@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using AITradeController.Services;
 using AITradeController.ViewModels;
-using AITradeController.ViewModels.Pages;
 using AITradeController.Views.Dialogs;
 
 namespace AITradeController.Views;

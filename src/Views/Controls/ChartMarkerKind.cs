@@ -1,0 +1,3 @@
+namespace AITradeController.Views.Controls;
+
+public enum ChartMarkerKind { AiBuy, AiSell, AiHold, TradeOpen, TradePartial, TradeClose }
