@@ -280,4 +280,28 @@ public class NetworkClientTests
         TradingViewNewsService.TvBase = ClosedUrl();
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.GetHeadlinesAsync("OANDA:XAUUSD", 80));
     }
+
+    [Fact]
+    public async Task PromptLibrary_DetailHashMatchesTheAppliedPromptsHash()
+    {
+        var reply = (0, "");
+        using var srv = new Loopback((_, _) => reply);
+        PromptLibraryService.BaseUrl = srv.Url;
+        var svc = new PromptLibraryService();
+
+        reply = (200, """{"code":0,"data":{"libraryVersion":"2026.07","items":[{"id":"trend","name":"趋势","contentHash":"abc"},{"id":"range","name":"震荡"}]}}""");
+        var m = await svc.GetManifestAsync();
+        Assert.Equal(2, m.Count);
+        Assert.Contains("action=manifest", srv.Paths.Last());
+
+        reply = (200, """{"code":0,"data":{"item":{"id":"trend","prompts":{"ai1":"看图","ai2":"风控","ai3":"盯盘"}}}}""");
+        var d = await svc.GetDetailAsync("trend");
+        // The same text PromptsPage hashes for the prompts in use.
+        var local = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("看图\n---\n风控\n---\n盯盘"))).ToLowerInvariant();
+        Assert.Equal(local, d.Item.ContentHash);
+
+        reply = (200, """{"code":4004,"message":"模板已下架"}""");
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => svc.GetDetailAsync("gone"));
+        Assert.Equal("模板已下架", ex.Message);
+    }
 }
