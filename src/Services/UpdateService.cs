@@ -129,6 +129,7 @@ public static class UpdateService
         // 2004 is a success that carries a notice for the status line.
         if (r.Code != 0 && r.Code != 2004) throw new InvalidOperationException(r.Error);
         var info = r.As<UpdateInfo>() ?? throw new InvalidOperationException("lornetra.com 没有返回版本信息");
+        info.Files ??= new();
         info.Code = r.Code;
         info.Message = r.Message ?? "";
         return info;
@@ -137,7 +138,7 @@ public static class UpdateService
     /// <summary>
     /// 热更新 (更新窗口调用): 把 info.Files 下载到暂存目录并逐个校验 SHA-256, EA 文件放进 expertsDir,
     /// 程序文件把旧的改名为 .old 再换上新的, 然后带 --updated=版本 重启本程序并退出当前进程。
-    /// 只有 EA 要更新时不重启, 返回 false; 要重启时返回 true (当前进程随即退出)。
+    /// 只有 EA 要更新时不重启, 返回 false; 换了程序文件时启动新进程后当前进程直接退出, 不再返回。
     /// 任何一步失败都抛出可读原因, 已换下的程序文件会换回去。
     /// </summary>
     public static async Task<bool> ApplyHotUpdateAsync(UpdateInfo info, string? expertsDir,
@@ -222,7 +223,7 @@ public static class UpdateService
         var exe = Environment.ProcessPath ?? Path.Combine(AppDir, "AITradeController.exe");
         Process.Start(new ProcessStartInfo(exe, UpdatedArg + info.LatestVersion) { UseShellExecute = false, WorkingDirectory = AppDir });
         Environment.Exit(0);
-        return true;
+        return true;   // not reached
     }
 
     /// <summary>
