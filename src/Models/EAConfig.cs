@@ -39,14 +39,17 @@ public class AnalysisConfig
     public int IntervalMinutes { get; set; } = 15;
     public int MinConfidence { get; set; } = 70;
 
+    /// <summary>分析节奏的显示文字，如 "H1 K 线收盘时分析" / "每 15 分钟分析一次"</summary>
     [JsonIgnore]
-    public string TriggerSummary => TriggerMode == 1 ? $"{TriggerTF} 收盘触发" : $"每 {IntervalMinutes} 分钟";
+    public string TriggerSummary => TriggerMode == 1
+        ? $"{(string.IsNullOrWhiteSpace(TriggerTF) ? "M15" : TriggerTF.Trim().ToUpperInvariant())} K 线收盘时分析"
+        : $"每 {IntervalMinutes} 分钟分析一次";
 }
 
 public class MultiTFConfig
 {
     public bool Enabled { get; set; } = true;
-    public string Preset { get; set; } = "TF_DEFAULT";
+    public string Preset { get; set; } = "TF_STANDARD";
     public string CustomTimeframes { get; set; } = "";
     public string Template { get; set; } = "TPL_DEFAULT";
     public string CustomMap { get; set; } = "";
@@ -139,7 +142,7 @@ public class NotifyConfig
 
 public class AiConfig
 {
-    public string Model { get; set; } = "";
+    public string Model { get; set; } = "gemini-2.5-flash";
     public string ApiKey { get; set; } = "";
     public bool Enabled { get; set; } = true;
 }
@@ -170,7 +173,7 @@ public class PromptsConfig
 /// <summary>中转站配置，兼管本程序自家中转站点的判定与网址规整。</summary>
 public class RelayConfig
 {
-    public string BaseUrl { get; set; } = "";
+    public string BaseUrl { get; set; } = DefaultUrl;
     public string BackupUrl { get; set; } = "";
     public string BackupApiKey { get; set; } = "";
     /// <summary>按站点 host 记下的 API Key，切回旧站时恢复</summary>

@@ -105,7 +105,8 @@ public class Ai1Status
     public int StopLoss { get; set; }
     public int TakeProfit { get; set; }
     public string LastAnalysisTime { get; set; } = "";
-    public int NextAnalysisInSec { get; set; }
+    /// <summary>距下次分析的秒数，-1 = 未知</summary>
+    public int NextAnalysisInSec { get; set; } = -1;
     public string TriggerTF { get; set; } = "";
     public int TriggerMode { get; set; }
     public List<double> Support { get; set; } = new();
@@ -162,7 +163,15 @@ public class SuggestionInfo
     public double Tp { get; set; }
     public double RiskReward { get; set; }
 
-    public string ToShareText() => $"{Symbol} {DirectionCn}\n入场: {Entry}\n止损: {Sl}\n止盈: {Tp}\n盈亏比: {RiskReward:0.##}";
+    /// <summary>复制到剪贴板的分享文字；没有建议时为空串。</summary>
+    public string ToShareText()
+    {
+        if (!HasSuggestion) return "";
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        if (IsRejected)
+            return string.Create(inv, $"【AI 建议 #{Seq}】{Symbol} {DirectionCn}: 已被 AI-2 否决, 本次不开仓");
+        return string.Create(inv, $"【AI 建议 #{Seq}】{Symbol} {DirectionCn}\n入场: {Entry}\n止损: {Sl}\n止盈: {Tp}\n盈亏比: 1:{RiskReward:0.##}\n(AI 分析仅供参考, 非投资建议)");
+    }
 }
 
 /// <summary>ai_log.jsonl 的一行</summary>

@@ -14,7 +14,12 @@ public class EnumOption
 public static class EnumOptions
 {
     /// <summary>中转站模型列表到达前显示的本地兜底列表</summary>
-    public static ObservableCollection<EnumOption> AIModels { get; } = new();
+    public static ObservableCollection<EnumOption> AIModels { get; } = new()
+    {
+        new() { Value = "gemini-2.5-flash", DisplayName = "(本地备选)" },
+        new() { Value = "gemini-2.5-pro", DisplayName = "(本地备选)" },
+        new() { Value = "gemini-3.1-pro-preview", DisplayName = "(本地备选)" },
+    };
 }
 
 public class ChatSession
