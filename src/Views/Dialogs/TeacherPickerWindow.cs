@@ -13,7 +13,7 @@ namespace AITradeController.Views.Dialogs;
 /// </summary>
 public sealed class TeacherPickerWindow : Window
 {
-    public sealed record PickChoice(string Action, int TeacherId, string Code);
+    public sealed record PickChoice(string Action, long TeacherId, string Code);
 
     public sealed class PickResult
     {
@@ -24,7 +24,7 @@ public sealed class TeacherPickerWindow : Window
 
     private TeacherPickerWindow() { }
 
-    public static PickResult Ask(Window? owner, IEnumerable<LicenseCheckService.TeacherInfo> teachers, int currentId, string mode,
+    public static PickResult Ask(Window? owner, IEnumerable<LicenseCheckService.TeacherInfo> teachers, long currentId, string mode,
         IEnumerable<string> symbolCatalog, IEnumerable<string> initialSymbols, bool copyShown, string copyNote,
         bool strategyWording, bool agentBrief)
     {
@@ -34,8 +34,8 @@ public sealed class TeacherPickerWindow : Window
         panel.Children.Add(PackUi.Text("AI 教学", 14, PackUi.FgMain, new Thickness(0, 0, 0, 6), true));
 
         // 每个选项: 单选框 → (action, teacherId)
-        var options = new List<(RadioButton rb, string action, int id)>();
-        RadioButton Option(string action, int id, string title, params string[] lines)
+        var options = new List<(RadioButton rb, string action, long id)>();
+        RadioButton Option(string action, long id, string title, params string[] lines)
         {
             var sp = new StackPanel();
             sp.Children.Add(PackUi.Text(title, 13.5, PackUi.FgMain, new Thickness(0), true));
