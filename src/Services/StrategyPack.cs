@@ -30,6 +30,8 @@ public class StrategyPackMeta
     public string Holding { get; set; } = "";
     public string Frequency { get; set; } = "";
     public string Level { get; set; } = "";
+    public string ExeVersion { get; set; } = "";
+    public string EaVersion { get; set; } = "";
 }
 
 public class PromptSet
