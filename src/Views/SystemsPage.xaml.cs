@@ -435,9 +435,9 @@ public partial class SystemsPage : UserControl
         if (chosen == null) return false;
         try
         {
-            var (message, accepted) = await StrategyPublishService.ReportAsync(card.Item.ItemId, vm.CurrentAccountLogin, chosen);
+            var (message, _) = await StrategyPublishService.ReportAsync(card.Item.ItemId, vm.CurrentAccountLogin, chosen);
             vm.ShowToast(message);
-            return accepted;
+            return true;
         }
         catch (Exception ex)
         {

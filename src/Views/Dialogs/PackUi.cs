@@ -141,6 +141,42 @@ internal static class PackUi
         return (cb, panel);
     }
 
+    /// <summary>窗口骨架: 上面是可滚动的 body, 底栏左边 foot (可为 null), 右边按钮。</summary>
+    public static void Frame(Window w, UIElement body, TextBlock? foot, params Button[] buttons)
+    {
+        var bar = new DockPanel { Margin = new Thickness(16, 10, 16, 12) };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal };
+        foreach (var b in buttons) actions.Children.Add(b);
+        DockPanel.SetDock(actions, Dock.Right);
+        bar.Children.Add(actions);
+        if (foot != null) { foot.VerticalAlignment = VerticalAlignment.Center; bar.Children.Add(foot); }
+        var root = new DockPanel();
+        DockPanel.SetDock(bar, Dock.Bottom);
+        root.Children.Add(bar);
+        root.Children.Add(new ScrollViewer
+        {
+            Content = body, Padding = new Thickness(18, 14, 18, 4),
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+        });
+        w.Content = root;
+    }
+
+    public static Button Btn(string text, bool primary)
+    {
+        var b = new Button();
+        StyleButton(b, text, primary);
+        return b;
+    }
+
+    /// <summary>带标题的输入框, 加到 parent 里。</summary>
+    public static TextBox Field(Panel parent, string label, string text, bool multiLine = false)
+    {
+        parent.Children.Add(Text(label, 12.5, FgSub, new Thickness(0, 8, 0, 0)));
+        var tb = Input(text, multiLine);
+        parent.Children.Add(tb);
+        return tb;
+    }
+
     public static void OpenFolderSelect(string path)
     {
         // The quotes keep paths with spaces intact. Launch failures are swallowed, so callers get
