@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using AITradeController.Models;
+using AITradeController.Services;
 
 namespace AITradeController.Views.Dialogs;
 
