@@ -168,7 +168,7 @@ public static class LicenseCheckService
 
     public sealed class TeacherInfo
     {
-        [JsonPropertyName("id")] public int Id { get; set; }
+        [JsonPropertyName("id")] public long Id { get; set; }
         [JsonPropertyName("title")] public string Title { get; set; } = "";
         [JsonPropertyName("live_url")] public string LiveUrl { get; set; } = "";
         [JsonPropertyName("intro")] public string Intro { get; set; } = "";
@@ -216,7 +216,7 @@ public static class LicenseCheckService
     public sealed class TeacherList
     {
         [JsonPropertyName("teachers")] public List<TeacherInfo> Teachers { get; set; } = new();
-        [JsonPropertyName("current_teacher_id")] public int CurrentTeacherId { get; set; }
+        [JsonPropertyName("current_teacher_id")] public long CurrentTeacherId { get; set; }
         [JsonPropertyName("mode")] public string Mode { get; set; } = "";
         public bool Ok { get; set; }
         public string Error { get; set; } = "";
@@ -235,7 +235,7 @@ public static class LicenseCheckService
         [JsonPropertyName("symbols")] public string Symbols { get; set; } = "";
         [JsonPropertyName("agreed_at")] public string AgreedAt { get; set; } = "";
         [JsonPropertyName("terms_version")] public string TermsVersion { get; set; } = "";
-        [JsonPropertyName("teacher_id")] public int TeacherId { get; set; }
+        [JsonPropertyName("teacher_id")] public long TeacherId { get; set; }
         public bool Ok { get; set; }
         public string Error { get; set; } = "";
     }
@@ -288,7 +288,7 @@ public static class LicenseCheckService
     }
 
     /// <summary>换教学盘: action = pick (teacherId) / code (邀请码) / default (回代理默认) / none (关掉)。</summary>
-    public static async Task<SetTeacherResult> SetTeacherAsync(long account, string action, int teacherId, string? code)
+    public static async Task<SetTeacherResult> SetTeacherAsync(long account, string action, long teacherId, string? code)
     {
         var (r, err) = await TeacherCallAsync("set", account, new()
         {
