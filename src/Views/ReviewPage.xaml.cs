@@ -780,21 +780,7 @@ public partial class ReviewPage : UserControl
         var vm = Vm;
         if (vm?.Config == null || (_pendingPrompts.Count == 0 && _pendingSetup == null)) return;
 
-        var lines = new List<string>();
-        foreach (var (name, prompt) in _pendingPrompts)
-            lines.Add($"· {ReviewChatService.TargetName(name)}  ({prompt.Length} 字)");
-        var timeframes = TemplateBuilderService.CleanTimeframes(_pendingSetup?.Timeframes ?? "");
-        if (timeframes.Length > 0)
-            lines.Add("· 截图周期 → " + timeframes);
-        // The interval is clamped to 1–1440 minutes, so 2000 becomes 1440. Zero or negative values
-        // are left out, and the apply step skips them too.
-        if (_pendingSetup?.AnalysisIntervalMinutes is int minutes && minutes > 0)
-            lines.Add($"· 分析间隔 → {Math.Clamp(minutes, 1, 1440)} 分钟");
-        foreach (var t in TemplateBuilderService.AllTemplates(_pendingSetup))
-        {
-            var tf = TemplateBuilderService.CleanTimeframes(t.Timeframe ?? "");
-            lines.Add($"· 图表模板 [{(tf.Length > 0 ? tf : "其余周期")}] → {TemplateBuilderService.SanitizeName(t.Name)} ({TemplateBuilderService.Describe(t)})");
-        }
+        var lines = DescribeBlocks(_pendingPrompts, _pendingSetup);
 
         if (MessageBox.Show("确定应用助手生成的以下修改吗?\n\n" + string.Join("\n", lines) +
                             "\n\n全文见聊天记录。改动会热加载, 下一轮分析生效; 提示词旧版本自动存档, 可用【提示词战绩】对比。",
@@ -803,53 +789,7 @@ public partial class ReviewPage : UserControl
 
         try
         {
-            var applied = new List<string>();
-            if (_pendingPrompts.Count > 0 && vm.Config.Prompts != null)
-            {
-                foreach (var (name, prompt) in _pendingPrompts)
-                {
-                    switch (name)
-                    {
-                        case "AI1": vm.Config.Prompts.Ai1Content = prompt; break;
-                        case "AI2": vm.Config.Prompts.Ai2Content = prompt; break;
-                        case "AI3": vm.Config.Prompts.Ai3Content = prompt; break;
-                    }
-                }
-                applied.Add(string.Join("、", _pendingPrompts.Select(p => ReviewChatService.TargetName(p.Name))));
-            }
-            if (timeframes.Length > 0 && vm.Config.MultiTF != null)
-            {
-                // The custom preset and its timeframe list are set together.
-                vm.Config.MultiTF.Preset = "TF_CUSTOM";
-                vm.Config.MultiTF.CustomTimeframes = timeframes;
-                applied.Add("截图周期(" + timeframes + ")");
-            }
-            if (_pendingSetup?.AnalysisIntervalMinutes is int interval && interval > 0 && vm.Config.Analysis != null)
-            {
-                vm.Config.Analysis.IntervalMinutes = Math.Clamp(interval, 1, 1440);
-                applied.Add($"分析间隔({vm.Config.Analysis.IntervalMinutes}分钟)");
-            }
-            if (TemplateBuilderService.AllTemplates(_pendingSetup).Count > 0 && vm.Config.MultiTF != null)
-            {
-                // This runs after the timeframe step. If the proposal gave timeframes, templates
-                // are mapped onto those; otherwise they are mapped onto what the current preset
-                // resolves to.
-                var tfs = timeframes.Length > 0
-                    ? timeframes
-                    : TemplateBuilderService.PresetTimeframes(vm.Config.MultiTF.Preset, vm.Config.MultiTF.CustomTimeframes);
-                var map = TemplateBuilderService.WriteAndMap(vm.CurrentMT5DataDir, tfs, _pendingSetup);
-                if (map.Length > 0)
-                {
-                    // The template map is switched on only when WriteAndMap returned a non-empty
-                    // map.
-                    vm.Config.MultiTF.Template = "TPL_CUSTOM_MAP";
-                    vm.Config.MultiTF.CustomMap = map;
-                    applied.Add("图表模板(" + map + ")");
-                }
-            }
-            // Config is saved once, after all edits. The pending proposal is cleared only after
-            // the save succeeds, so on failure the apply button stays and the user can retry.
-            await vm.SaveConfigFromPageAsync();
+            var applied = await ApplyBlocksAsync(vm, _pendingPrompts, _pendingSetup);
 
             var summary = string.Join(" + ", applied);
             BtnApplyPrompt.Visibility = Visibility.Collapsed;
@@ -866,6 +806,81 @@ public partial class ReviewPage : UserControl
             TxtStatus.Text = "❌ 应用失败: " + ex.Message;
             MessageBox.Show("应用失败: " + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
         }
+    }
+
+    /// <summary>列出 PROMPT / SETUP 提案会改的项 (工作室页也用)</summary>
+    internal static List<string> DescribeBlocks(List<(string Name, string Prompt)> prompts, ChatSetupBlock? setup)
+    {
+        var lines = new List<string>();
+        foreach (var (name, prompt) in prompts)
+            lines.Add($"· {ReviewChatService.TargetName(name)}  ({prompt.Length} 字)");
+        var timeframes = TemplateBuilderService.CleanTimeframes(setup?.Timeframes ?? "");
+        if (timeframes.Length > 0)
+            lines.Add("· 截图周期 → " + timeframes);
+        // The interval is clamped to 1–1440 minutes, so 2000 becomes 1440. Zero or negative values
+        // are left out, and the apply step skips them too.
+        if (setup?.AnalysisIntervalMinutes is int minutes && minutes > 0)
+            lines.Add($"· 分析间隔 → {Math.Clamp(minutes, 1, 1440)} 分钟");
+        foreach (var t in TemplateBuilderService.AllTemplates(setup))
+        {
+            var tf = TemplateBuilderService.CleanTimeframes(t.Timeframe ?? "");
+            lines.Add($"· 图表模板 [{(tf.Length > 0 ? tf : "其余周期")}] → {TemplateBuilderService.SanitizeName(t.Name)} ({TemplateBuilderService.Describe(t)})");
+        }
+        return lines;
+    }
+
+    /// <summary>应用 PROMPT / SETUP 提案并保存配置, 返回改了哪些 (工作室页也用)</summary>
+    internal static async Task<List<string>> ApplyBlocksAsync(MainViewModel vm, List<(string Name, string Prompt)> prompts, ChatSetupBlock? setup)
+    {
+        var timeframes = TemplateBuilderService.CleanTimeframes(setup?.Timeframes ?? "");
+        var applied = new List<string>();
+        if (prompts.Count > 0 && vm.Config.Prompts != null)
+        {
+            foreach (var (name, prompt) in prompts)
+            {
+                switch (name)
+                {
+                    case "AI1": vm.Config.Prompts.Ai1Content = prompt; break;
+                    case "AI2": vm.Config.Prompts.Ai2Content = prompt; break;
+                    case "AI3": vm.Config.Prompts.Ai3Content = prompt; break;
+                }
+            }
+            applied.Add(string.Join("、", prompts.Select(p => ReviewChatService.TargetName(p.Name))));
+        }
+        if (timeframes.Length > 0 && vm.Config.MultiTF != null)
+        {
+            // The custom preset and its timeframe list are set together.
+            vm.Config.MultiTF.Preset = "TF_CUSTOM";
+            vm.Config.MultiTF.CustomTimeframes = timeframes;
+            applied.Add("截图周期(" + timeframes + ")");
+        }
+        if (setup?.AnalysisIntervalMinutes is int interval && interval > 0 && vm.Config.Analysis != null)
+        {
+            vm.Config.Analysis.IntervalMinutes = Math.Clamp(interval, 1, 1440);
+            applied.Add($"分析间隔({vm.Config.Analysis.IntervalMinutes}分钟)");
+        }
+        if (TemplateBuilderService.AllTemplates(setup).Count > 0 && vm.Config.MultiTF != null)
+        {
+            // This runs after the timeframe step. If the proposal gave timeframes, templates
+            // are mapped onto those; otherwise they are mapped onto what the current preset
+            // resolves to.
+            var tfs = timeframes.Length > 0
+                ? timeframes
+                : TemplateBuilderService.PresetTimeframes(vm.Config.MultiTF.Preset, vm.Config.MultiTF.CustomTimeframes);
+            var map = TemplateBuilderService.WriteAndMap(vm.CurrentMT5DataDir, tfs, setup);
+            if (map.Length > 0)
+            {
+                // The template map is switched on only when WriteAndMap returned a non-empty
+                // map.
+                vm.Config.MultiTF.Template = "TPL_CUSTOM_MAP";
+                vm.Config.MultiTF.CustomMap = map;
+                applied.Add("图表模板(" + map + ")");
+            }
+        }
+        // Config is saved once, after all edits. The pending proposal is cleared only after
+        // the save succeeds, so on failure the apply button stays and the user can retry.
+        await vm.SaveConfigFromPageAsync();
+        return applied;
     }
 
     // ============ 历史会话: 切换 / 重命名 / 新建 ============
