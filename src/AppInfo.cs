@@ -11,7 +11,7 @@ public static class AppInfo
   public const bool IsFreeEdition = false;
   public static bool IsProEdition => true;
 
-  public const string BridgeFolderName = "Torravio_Bridge";
+  public const string BridgeFolderName = "Caopan_Bridge";
 
   public const string UpgradeUrl = "https://caopanai.com/download.php?from=free";
 

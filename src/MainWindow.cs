@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             {
                 // This fallback leaves the binding null, and it is never saved, so the next
                 // startup resolves again.
-                var docDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TorravioAI", "Torravio_Bridge");
+                var docDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TorravioAI", AppInfo.BridgeFolderName);
                 Directory.CreateDirectory(docDir);
                 bridgeDir = docDir;
             }
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
         }
 
         // 2. No binding cache -> first time, scan
-        var instances = MT5PathFinder.ScanAllInstances("Torravio_Bridge");
+        var instances = MT5PathFinder.ScanAllInstances(AppInfo.BridgeFolderName);
         if (instances.Count == 0)
         {
             MessageBox.Show(

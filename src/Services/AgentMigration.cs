@@ -35,7 +35,7 @@ public static class AgentMigration
             var name = Path.GetFileName(bridgeDir.TrimEnd('\\', '/'));
             if (!string.Equals(name, LegacyBridge, StringComparison.OrdinalIgnoreCase)) return bridgeDir;
             var parent = Path.GetDirectoryName(bridgeDir.TrimEnd('\\', '/'))!;
-            var mapped = Path.Combine(parent, "Caopan_Bridge");
+            var mapped = Path.Combine(parent, AppInfo.BridgeFolderName);
             // The mapped folder is created here so callers always get an existing directory. Any
             // failure falls back to the original path.
             Directory.CreateDirectory(mapped);
@@ -51,7 +51,7 @@ public static class AgentMigration
         var name = Path.GetFileName(bridgeDir.TrimEnd('\\', '/'));
         // Only a folder named Caopan_Bridge has a legacy sibling. An empty string means there is
         // no legacy folder, and every caller checks Length == 0.
-        if (!string.Equals(name, "Caopan_Bridge", StringComparison.OrdinalIgnoreCase)) return "";
+        if (!string.Equals(name, AppInfo.BridgeFolderName, StringComparison.OrdinalIgnoreCase)) return "";
         var parent = Path.GetDirectoryName(bridgeDir.TrimEnd('\\', '/'))!;
         return string.IsNullOrEmpty(parent) ? "" : Path.Combine(parent, LegacyBridge);
     }

@@ -118,7 +118,7 @@ public static class MT5PathFinder
     ///  + Portable 版 (枚举运行中的 terminal64 / terminal 进程, 推导安装目录)。
     /// 每个目录看是否有 Caopan_Bridge 子目录 / status.json / origin.txt。
     /// </summary>
-    public static List<MT5Instance> ScanAllInstances(string bridgeFolderName = "Caopan_Bridge")
+    public static List<MT5Instance> ScanAllInstances(string bridgeFolderName = AppInfo.BridgeFolderName)
     {
         var results = new List<MT5Instance>();
         // Windows paths differ only in case, so the comparison ignores case. Roaming runs first,
@@ -289,7 +289,7 @@ public static class MT5PathFinder
     /// 给定任意一个路径 (EXE 全路径/EXE 所在目录/数据目录), 构建一个桥接实例。
     /// 判断是否为有效的 MT5 安装目录 (必须包含 MQL5 子目录)。
     /// </summary>
-    public static MT5Instance? FromManualPath(string anyPath, string bridgeFolderName = "Caopan_Bridge")
+    public static MT5Instance? FromManualPath(string anyPath, string bridgeFolderName = AppInfo.BridgeFolderName)
     {
         try
         {
@@ -354,7 +354,7 @@ public static class MT5PathFinder
     /// 2. 否则找有桥接目录的终端 → 其 BridgeDir
     /// 3. 否则返回排序后第一个实例的 BridgeDir; 一个实例都没有则返回 null
     /// </summary>
-    public static string? AutoDetectBridgeDir(string folderName = "Caopan_Bridge")
+    public static string? AutoDetectBridgeDir(string folderName = AppInfo.BridgeFolderName)
     {
         // ScanAllInstances already sorts running, then bridged, first, so each FirstOrDefault
         // takes the top of its group.

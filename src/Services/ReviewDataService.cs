@@ -56,15 +56,15 @@ public class ReviewDataService
                     o.Tp = GetDouble(e, "tp");
                     // The cast truncates: 72.9 becomes 72.
                     o.Confidence = GetDouble(e, "confidence") is { } c ? (int)c : null;
-                    o.Verdict = GetStr(e, "verdict");
+                    o.Verdict = GetStr(e, "detectionResult");
                     // 开仓是建仓时才有的元数据 (关联 prompts_history.jsonl 的同名事件); 重复同票不清零
                     if (GetStr(e, "promptHash") != "" || string.IsNullOrEmpty(o.PromptHash)) o.PromptHash = GetStr(e, "promptHash");
-                    if (GetStr(e, "screenshot") != "" || string.IsNullOrEmpty(o.Screenshot)) o.Screenshot = GetStr(e, "screenshot");
+                    if (GetStr(e, "shotPath") != "" || string.IsNullOrEmpty(o.Screenshot)) o.Screenshot = GetStr(e, "shotPath");
                 }
                 else if (type == "open_shot")
                 {
                     // 补图事件只更新截图, 其余开仓字段不动
-                    var shot = GetStr(e, "screenshot");
+                    var shot = GetStr(e, "shotPath");
                     // A screenshot for an unknown ticket is dropped; it never creates an order.
                     if (shot != "" && map.TryGetValue(ticket, out var o)) o.Screenshot = shot;
                 }
@@ -109,7 +109,7 @@ public class ReviewDataService
                     if (GetDouble(e, "mfe") is { } mfe) o.Mfe = mfe;
                     if (GetDouble(e, "mae") is { } mae) o.Mae = mae;
                     // 平仓截图
-                    var csShot = GetStr(e, "closeScreenshot");
+                    var csShot = GetStr(e, "shotPath");
                     if (!string.IsNullOrEmpty(csShot)) o.CloseScreenshot = csShot;
                     // 平仓原因分类 (EA 写 closeReason; 老档案缺失则靠 msg 回退推断)
                     var reason = "";
@@ -335,7 +335,7 @@ public class ReviewDataService
                 using var doc = JsonDocument.Parse(line);
                 var e = doc.RootElement;
                 if (GetStr(e, "hash") != hash) continue;
-                return (GetStr(e, "ai1Content"), GetStr(e, "ai2Content"), GetStr(e, "ai3Content"));
+                return (GetStr(e, "ai1_prompt"), GetStr(e, "ai2_prompt"), GetStr(e, "ai3_prompt"));
             }
             catch { }
         }
@@ -363,9 +363,9 @@ public class ReviewDataService
                 list.Add(new PromptVersionInfo
                 {
                     Hash = hash, Time = GetStr(e, "time"),
-                    Ai1Model = GetStr(e, "ai1Model"),
-                    Ai1Length = GetStr(e, "ai1Content").Length,
-                    Ai2Length = GetStr(e, "ai2Content").Length
+                    Ai1Model = GetStr(e, "ai1"),
+                    Ai1Length = GetStr(e, "ai1_prompt").Length,
+                    Ai2Length = GetStr(e, "ai2_prompt").Length
                 });
             }
             catch { }
@@ -628,7 +628,7 @@ public class ReviewDataService
                         if (string.CompareOrdinal(ts, latest) > 0) latest = ts;
                         var d = GetStr(e, "decision").ToLowerInvariant();
                         // 已持仓中的方向信号统计 (代表 AI 给的方向被单仓策略挡掉)
-                        var posTicket = (long)(GetDouble(e, "positionTicket") ?? 0);
+                        var posTicket = (long)(GetDouble(e, "ticket") ?? 0);
                         // A position opened by this round itself, from 30 s before to 3 min after
                         // it, does not count as blocked.
                         bool posBlk = posTicket > 0;

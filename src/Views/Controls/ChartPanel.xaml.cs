@@ -470,7 +470,7 @@ namespace AITradeController.Views.Controls
                                 ord.Sl = Dbl(y, "sl");
                                 ord.Tp = Dbl(y, "tp");
                                 ord.Confidence = Int(y, "confidence");
-                                ord.Verdict = Str(y, "verdict");
+                                ord.Verdict = Str(y, "detectionResult");
                             }
                             else if (type == "close")
                             {

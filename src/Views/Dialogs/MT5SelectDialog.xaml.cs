@@ -23,7 +23,7 @@ public partial class MT5SelectDialog : Window
     private void Refresh()
     {
         // Each call rescans and replaces the whole list.
-        var instances = MT5PathFinder.ScanAllInstances("Caopan_Bridge");
+        var instances = MT5PathFinder.ScanAllInstances(AppInfo.BridgeFolderName);
 
         InstancesList.ItemsSource = instances;
         CountText.Text = instances.Count.ToString();
@@ -94,7 +94,7 @@ public partial class MT5SelectDialog : Window
         };
         if (d.ShowDialog(this) != true) return;
 
-        var inst = MT5PathFinder.FromManualPath(d.FileName, "Caopan_Bridge");
+        var inst = MT5PathFinder.FromManualPath(d.FileName, AppInfo.BridgeFolderName);
         if (inst == null)
         {
             MessageBox.Show(
