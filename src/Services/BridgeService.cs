@@ -107,9 +107,7 @@ public class BridgeService
         if (Interlocked.Exchange(ref _polling, 1) == 1) return;
         try
         {
-            var hb = Path.Combine(BridgeDir, "heartbeat.txt");
-            var fresh = File.Exists(hb) && (DateTime.Now - File.GetLastWriteTime(hb)).TotalSeconds < StaleSeconds;
-            if (fresh != IsConnected) { IsConnected = fresh; Raise(ConnectionChanged, fresh); }
+            try { ReadHeartbeat(); } catch { }
             try { ReadStatus(); } catch { }
             try { ReadLog(); } catch { }
             try { FlushCommand(); } catch { }
@@ -117,6 +115,13 @@ public class BridgeService
                 try { File.WriteAllText(Path.Combine(BridgeDir, HandshakeFile), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")); } catch { }
         }
         finally { Volatile.Write(ref _polling, 0); }
+    }
+
+    private void ReadHeartbeat()
+    {
+        var hb = Path.Combine(BridgeDir, "heartbeat.txt");
+        var fresh = File.Exists(hb) && (DateTime.Now - File.GetLastWriteTime(hb)).TotalSeconds < StaleSeconds;
+        if (fresh != IsConnected) { IsConnected = fresh; Raise(ConnectionChanged, fresh); }
     }
 
     private void ReadStatus()
