@@ -320,6 +320,13 @@ namespace AITradeController.ViewModels
             return iso.Length >= 16 ? iso.Substring(11, 5) : iso;
         }
 
+        // 卡片标题用色 (与授权状态同一套配色)
+        private static readonly Brush BrGrey = new SolidColorBrush(Color.FromRgb(158, 158, 158));
+        private static readonly Brush BrAmber = new SolidColorBrush(Color.FromRgb(0xFF, 0xC1, 0x07));
+        private static readonly Brush BrGreen = new SolidColorBrush(Color.FromRgb(0x8B, 0xC3, 0x4A));
+        private static readonly Brush BrRed = new SolidColorBrush(Color.FromRgb(0xFF, 0x7A, 0x7A));
+        private static readonly Brush BrPurple = new SolidColorBrush(Color.FromRgb(0xCD, 0x96, 0xFF));
+
         private bool Ai2IsVerdict => Status?.Ai2?.Verdict is "APPROVE" or "REJECT";
 
         private bool Ai2Fresh
@@ -673,6 +680,10 @@ namespace AITradeController.ViewModels
                 LogScreenshot($"加载异常: {ex}");
             }
         }
+
+        /// <summary>截图加载的排错日志, 放在程序的「文档」数据目录里。</summary>
+        private static string ScreenshotLogPath => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CaopanAI", "screenshot_debug.log");
 
         private static void LogScreenshot(string msg)
         {

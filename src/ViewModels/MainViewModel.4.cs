@@ -79,6 +79,12 @@ public partial class MainViewModel : ObservableObject
         if (pageId == "teacher") ClearTeacherUnread();
     }
 
+    // 主窗口的页签直接改 CurrentPageId (不经 NavigateCommand): 打开「EA 记录」页同样算已读
+    partial void OnCurrentPageIdChanged(string value)
+    {
+        if (value == "teacher") ClearTeacherUnread();
+    }
+
     [RelayCommand]
     private async Task SaveConfigAsync()
     {
@@ -599,6 +605,9 @@ public partial class MainViewModel : ObservableObject
     /// <summary>服务器明确否决(或回复签名无效)的那一半。</summary>
     public bool ServerAuthHardDenied { get; private set; }
 
+    /// <summary>连不上授权服务器时沿用上次成功核验的时长。</summary>
+    private static readonly TimeSpan LicenseOfflineTolerance = TimeSpan.FromHours(24);
+
     /// <summary>启动每 30 分钟一次的授权核验定时器; 免费版跳过。</summary>
     private void StartLicenseCheck()
     {
@@ -759,6 +768,12 @@ public partial class MainViewModel : ObservableObject
             _   => n,
         };
     }
+
+    /// <summary>多周期分图的文件名 snap_&lt;TF&gt;_*.png; 第 1 组是周期。</summary>
+    private static readonly Regex MultiTfShotName = new(@"^snap_([A-Z]+\d*)_.*\.png$", RegexOptions.IgnoreCase);
+
+    /// <summary>同一批多周期分图的写盘时间跨度上限。</summary>
+    private static readonly TimeSpan MultiTfBatchWindow = TimeSpan.FromSeconds(60);
 
     /// <summary>
     /// 找出与 <paramref name="fullPath"/> 同批次的所有多周期分图。

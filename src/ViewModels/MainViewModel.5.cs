@@ -95,6 +95,10 @@ public partial class MainViewModel : ObservableObject
         catch { return ""; }
     }
 
+    /// <summary>多图模式拼好的网格图 (每次覆盖同一个文件)。</summary>
+    private static string MultiTfGridFile => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CaopanAI", "multitf_grid.png");
+
     private bool TryShowMultiTfGrid(string fullPath)
     {
         try
@@ -110,7 +114,7 @@ public partial class MainViewModel : ObservableObject
             LatestScreenshot = grid;
 
             LatestScreenshotPath =
-                $"多图模式 · {batch.Count} 个周期 {string.Join(" / ", batch.Select(b => b.Tf))} (每个周期一张, 一起发给 AI)";
+                $"多图模式 · {batch.Count} 个周期 {string.Join(" / ", batch.Select(b => b.TF))} (每个周期一张, 一起发给 AI)";
             LatestScreenshotFile = SaveGrid(grid);
             return true;
         }
@@ -456,7 +460,9 @@ public partial class MainViewModel : ObservableObject
                 while (TeacherEvents.Count > 3)
                     TeacherEvents.RemoveAt(TeacherEvents.Count - 1);
                 OnPropertyChanged(nameof(TeacherEventsEmpty));
-                var fresh = toast.Where(e => !simple || e.CreatedAt.StartsWith(today, StringComparison.Ordinal))
+                // Events up to the last seen id (saved at the previous run) were shown already and
+                // do not toast again.
+                var fresh = toast.Where(e => e.Id > _teacherSeenId && (!simple || e.CreatedAt.StartsWith(today, StringComparison.Ordinal)))
                                  .ToList();
                 // An empty filter means every symbol is alerted.
                 var matched = _teacherSymbolFilter.Count == 0 ? fresh

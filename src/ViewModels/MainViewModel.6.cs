@@ -228,6 +228,19 @@ public partial class MainViewModel : ObservableObject
         };
     }
 
+    // 自检盯着的数据: AI 数据 / 教学行情 / 教学推荐
+    [ObservableProperty] private string _aiData = "";
+    [ObservableProperty] private string _teacherMarket = "";
+    [ObservableProperty] private string _teacherRecommend = "";
+
+    /// <summary>自检: 连接 / 绑定 / 状态变化时跑, 便宜、可重复; 补上没人启动的修复 (老 EA 还挂在已绑定的桥上就催它重载一次)。</summary>
+    private void AuditAndHeal()
+    {
+        var dir = _bridge.BridgeDir;
+        if (string.IsNullOrEmpty(dir)) return;
+        AgentMigration.KickLegacyEa(dir);
+    }
+
     /// <summary>EA 连上后把 MT5 导航器里的旧版本 EA 文件清掉 (图表上正在跑的不动)。只做一次。</summary>
     private void CleanupOldEaFilesOnce()
     {
