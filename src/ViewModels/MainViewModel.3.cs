@@ -320,7 +320,7 @@ namespace AITradeController.ViewModels
             return iso.Length >= 16 ? iso.Substring(11, 5) : iso;
         }
 
-        // 卡片标题用色 (与授权状态同一套配色)
+        // 卡片标题用色 (界面已用的那套灰 / 琥珀 / 绿 / 红 / 紫)
         private static readonly Brush BrGrey = new SolidColorBrush(Color.FromRgb(158, 158, 158));
         private static readonly Brush BrAmber = new SolidColorBrush(Color.FromRgb(0xFF, 0xC1, 0x07));
         private static readonly Brush BrGreen = new SolidColorBrush(Color.FromRgb(0x8B, 0xC3, 0x4A));
