@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
@@ -77,11 +75,20 @@ public sealed class PromptLibraryService
     {
         var d = await GetAsync<Detail>("action=detail&id=" + Uri.EscapeDataString(id ?? ""), ct).ConfigureAwait(false);
         if (d.Item == null) throw new InvalidOperationException("提示词库里没有这套模板: " + id);
-        if (d.Item.Prompts != null) d.Item.ContentHash = ContentHash(d.Item.Prompts.Ai1, d.Item.Prompts.Ai2, d.Item.Prompts.Ai3);
+        if (d.Item.Prompts != null) d.Item.ContentHash = ComputePromptHash(d.Item.Prompts.Ai1, d.Item.Prompts.Ai2, d.Item.Prompts.Ai3);
         return d;
     }
 
-    /// <summary>SHA-256 (小写十六进制) of ai1 + "\n---\n" + ai2 + "\n---\n" + ai3, as PromptsPage hashes the applied prompts.</summary>
-    private static string ContentHash(string? ai1, string? ai2, string? ai3) =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes((ai1 ?? "") + "\n---\n" + (ai2 ?? "") + "\n---\n" + (ai3 ?? "")))).ToLowerInvariant();
+    /// <summary>
+    /// Nulls count as empty. The "\n---\n" separator keeps ("ab","","") and ("a","b","") apart.
+    /// The output is 64 lowercase hex characters.
+    /// PromptsPage hashes the applied prompts with it too.
+    /// </summary>
+    internal static string ComputePromptHash(string? ai1, string? ai2, string? ai3)
+    {
+        var text = (ai1 ?? "") + "\n---\n" + (ai2 ?? "") + "\n---\n" + (ai3 ?? "");
+        var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+        using var sha = System.Security.Cryptography.SHA256.Create();
+        return System.Convert.ToHexString(sha.ComputeHash(bytes)).ToLowerInvariant();
+    }
 }

@@ -104,7 +104,7 @@ namespace AITradeController.Views.ConfigPages
                 var currentId = prompts?.LibrarySetId ?? "";
                 var currentVersion = prompts?.LibraryVersion ?? "";
                 var currentHash = prompts?.LibraryContentHash ?? "";
-                var currentLocalHash = prompts == null ? "" : ComputePromptHash(prompts.Ai1Content, prompts.Ai2Content, prompts.Ai3Content);
+                var currentLocalHash = prompts == null ? "" : PromptLibraryService.ComputePromptHash(prompts.Ai1Content, prompts.Ai2Content, prompts.Ai3Content);
                 // Local edits are detectable only when a content hash was recorded at apply time.
                 // With no recorded hash, localModified is always false. The comparison ignores
                 // case because ComputePromptHash emits lowercase hex.
@@ -359,18 +359,6 @@ namespace AITradeController.Views.ConfigPages
             var chars = value.Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '_').ToArray();
             var safe = new string(chars);
             return string.IsNullOrWhiteSpace(safe) ? "custom" : safe;
-        }
-
-        /// <summary>
-        /// Nulls count as empty. The "\n---\n" separator keeps ("ab","","") and ("a","b","") apart.
-        /// The output is 64 lowercase hex characters.
-        /// </summary>
-        private static string ComputePromptHash(string? ai1, string? ai2, string? ai3)
-        {
-            var text = (ai1 ?? "") + "\n---\n" + (ai2 ?? "") + "\n---\n" + (ai3 ?? "");
-            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
-            using var sha = System.Security.Cryptography.SHA256.Create();
-            return System.Convert.ToHexString(sha.ComputeHash(bytes)).ToLowerInvariant();
         }
 
         // ==================== 生成 ====================
