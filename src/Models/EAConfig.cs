@@ -55,8 +55,8 @@ public class MultiTFConfig
     public string CustomMap { get; set; } = "";
     public string AiIndicators { get; set; } = "";
     public bool StitchImages { get; set; } = true;
-    public int CustomStitchWidth { get; set; }
-    public int CustomStitchHeight { get; set; }
+    public int CustomStitchWidth { get; set; } = 1920;
+    public int CustomStitchHeight { get; set; } = 1080;
 }
 
 public class StopLossConfig
@@ -129,8 +129,8 @@ public class WeekendConfig
 
 public class ScreenshotConfig
 {
-    public int CustomWidth { get; set; }
-    public int CustomHeight { get; set; }
+    public int CustomWidth { get; set; } = 1920;
+    public int CustomHeight { get; set; } = 1080;
     public int KeepLatest { get; set; } = 50;
 }
 

@@ -253,19 +253,24 @@ public static class UpdateService
 
     /// <summary>
     /// 清掉 Experts 目录里本程序 EA 的旧版本 .ex5: 与 keep 中某个文件同名前缀 (如 lornetra.com-C3*) 的 .ex5,
-    /// 不在 keep 里 (按完整路径或文件名) 的都删掉; 别家的 EA 不动。返回删掉的个数。
+    /// 不在 keep 里 (按完整路径或文件名) 且比 keep 的第一个 (图表上正在跑的 EA) 更旧 (按最后写入时间) 的才删掉;
+    /// 更新的版本 (如刚热更新装进来的) 留着, 别家的 EA 不动。返回删掉的个数。
     /// </summary>
     public static int CleanupOldEaFiles(string expertsDir, IEnumerable<string?> keep)
     {
         // Only files of this one folder are looked at, so a kept full path and its bare name mean the same file.
         var names = keep.Where(k => !string.IsNullOrWhiteSpace(k)).Select(k => Path.GetFileName(k!.Trim())).ToList();
         var stems = names.Select(Path.GetFileNameWithoutExtension).Where(s => s!.Length > 0).ToList();
+        // With the running EA not in this folder, no file is known to be older, so none is deleted.
+        var running = new FileInfo(Path.Combine(expertsDir, names.FirstOrDefault() ?? ""));
+        var cutoff = running.Exists ? running.LastWriteTimeUtc : DateTime.MinValue;
         var n = 0;
         foreach (var f in Directory.EnumerateFiles(expertsDir, "*.ex5"))
         {
             var name = Path.GetFileName(f);
             if (names.Contains(name, StringComparer.OrdinalIgnoreCase)) continue;
             if (!stems.Any(s => name.StartsWith(s!, StringComparison.OrdinalIgnoreCase))) continue;
+            if (File.GetLastWriteTimeUtc(f) >= cutoff) continue;
             File.Delete(f);
             n++;
         }

@@ -210,13 +210,18 @@ public class NetworkClientTests
     {
         using var dir = new TestDir();
         var experts = dir.Sub("Experts");
-        foreach (var n in new[] { "lornetra.com-C3.ex5", "lornetra.com-C3 v3.6.ex5", "lornetra.com-C3 v3.5.ex5", "LORNETRA.COM-C3 v3.4.ex5", "MyOwnEA.ex5", "lornetra.com-C3 v3.5.mq5" })
+        var t = DateTime.UtcNow.AddDays(-10);
+        foreach (var n in new[] { "MyOwnEA.ex5", "LORNETRA.COM-C3 v3.4.ex5", "lornetra.com-C3 v3.5.ex5", "lornetra.com-C3 v3.5.mq5", "lornetra.com-C3.ex5", "lornetra.com-C3 v3.6.ex5", "lornetra.com-C3 v9.9.ex5" })
+        {
+            // Oldest first: the running v3.6 is older only than v9.9, which a hot update installed.
             File.WriteAllText(Path.Combine(experts, n), "x");
+            File.SetLastWriteTimeUtc(Path.Combine(experts, n), t = t.AddHours(1));
+        }
 
         var n1 = UpdateService.CleanupOldEaFiles(experts, new[] { "lornetra.com-C3 v3.6.ex5", Path.Combine(experts, "lornetra.com-C3.ex5") });
 
         Assert.Equal(2, n1);
-        Assert.Equal(new[] { "MyOwnEA.ex5", "lornetra.com-C3 v3.5.mq5", "lornetra.com-C3 v3.6.ex5", "lornetra.com-C3.ex5" },
+        Assert.Equal(new[] { "MyOwnEA.ex5", "lornetra.com-C3 v3.5.mq5", "lornetra.com-C3 v3.6.ex5", "lornetra.com-C3 v9.9.ex5", "lornetra.com-C3.ex5" },
             Directory.GetFiles(experts).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal));
     }
 

@@ -99,7 +99,7 @@ public class StrategyPackTests
         var bridge = dir.Sub("bridge");
         var tplDir = Mql(dir, "Profiles", "Templates");
         File.WriteAllText(Path.Combine(tplDir, "AI_T1.tpl"), "old", Encoding.Unicode);
-        var cfg = new EAConfig { Prompts = { Ai1Content = "原来的", AppliedSystemId = "trend", AppliedSystemName = "趋势波段" }, Ai1 = { Model = "m-old", ApiKey = "sk-mine" } };
+        var cfg = new EAConfig { Prompts = { Ai1Content = "原来", AppliedSystemId = "trend", AppliedSystemName = "趋势波段" }, Ai1 = { Model = "m-old", ApiKey = "sk-mine" } };
         var before = StrategyPackService.SerializeConfig(cfg);
         var pack = new StrategyPack
         {
@@ -119,6 +119,8 @@ public class StrategyPackTests
 
         var pv = StrategyPackService.BuildPreview(pack, cfg, dir.Path, "XAUUSD");
         Assert.Contains(pv.Sections.Single(s => s.Key == "chart").Lines, l => l.StartsWith("✗") && l.Contains("AI_Bad"));
+        // A changed prompt of the same length is still a change.
+        Assert.Equal(["AI-1 提示词: 2 字 → 2 字", "AI-2 提示词: 0 字 (不变)"], pv.Sections.Single(s => s.Key == "prompts").Lines.Take(2));
         StrategyPackService.ApplyPreview(pv, cfg, bridge, ["prompts", "chart", "models"]);
 
         Assert.Equal("新的", cfg.Prompts.Ai1Content);
