@@ -53,7 +53,7 @@ namespace AITradeController.Services
                     ? (NormTf(s.TriggerTF) ?? "M15") + " 收盘分析"
                     : $"每 {Math.Clamp(s.IntervalMinutes ?? 15, 1, 240)} 分钟分析");
             if (s.ExitMode != null) parts.Add(NormExit(s.ExitMode) == 2 ? "纯追踪离场" : (NormExit(s.ExitMode) == 1 ? "混合离场" : "固定止盈"));
-            if (s.SessionWindows is { Count: > 0 }) parts.Add("只在 " + string.Join(" / ", ValidWindows(s.SessionWindows)) + " 开仓");
+            if (s.SessionWindows is { Count: > 0 } && ValidWindows(s.SessionWindows) is { Count: > 0 } ws) parts.Add("只在 " + string.Join(" / ", ws) + " 开仓");
             return string.Join(" · ", parts);
         }
 

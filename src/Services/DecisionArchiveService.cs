@@ -176,10 +176,6 @@ public class DecisionArchiveService
                     var type = r.GetProperty("type").GetString() ?? "";
                     var ticket = r.TryGetProperty("ticket", out var tk) && tk.ValueKind == JsonValueKind.Number ? tk.GetInt64() : 0;
                     if (ticket <= 0) continue;
-                    // Close lines without a closeReason are not registered, so a later close for
-                    // the same ticket that does carry a reason can still be appended.
-                    if (type == "close" && (!r.TryGetProperty("closeReason", out var crp) || string.IsNullOrEmpty(crp.GetString())))
-                        continue;
                     var time = r.TryGetProperty("time", out var t) ? t.GetString() ?? "" : "";
                     _orderKeys.Add(OrderKey(type, ticket, time));
                 }

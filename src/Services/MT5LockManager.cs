@@ -64,7 +64,7 @@ public class MT5LockManager : IDisposable
                 if (pid == Environment.ProcessId) return 0; // 自身进程
                 try
                 {
-                    var proc = System.Diagnostics.Process.GetProcessById(pid);
+                    using var proc = System.Diagnostics.Process.GetProcessById(pid);
                     if (proc != null && !proc.HasExited)
                     {
                         return pid; // 找到仍然存活的接手方
@@ -81,7 +81,9 @@ public class MT5LockManager : IDisposable
     {
         try
         {
-            _updateTimer?.Dispose();
+            // Waits for a tick already running, so it cannot write the lock again after the delete.
+            using var done = new ManualResetEvent(false);
+            if (_updateTimer.Dispose(done)) done.WaitOne();
         }
         catch { }
         // 退出时安全删除锁文件

@@ -24,6 +24,8 @@ namespace AITradeController.Services
         private const int KeepRecentMessages = 12;
         private const int CompressThreshold = 24;
         private const int MaxMemoryNotes = 30;
+        /// <summary>Both modes share the memory file, so its load-change-save runs under one lock.</summary>
+        private static readonly object MemoryLock = new();
 
         public const string PromptBlockStartAi1 = "[[[PROMPT_AI1_START]]]";
         public const string PromptBlockEndAi1 = "[[[PROMPT_AI1_END]]]";
@@ -234,7 +236,10 @@ namespace AITradeController.Services
             if (string.IsNullOrEmpty(Current.Id))
                 StartNewSession(config, overrideModel, Current.ReportContext);
 
-            Current.Messages.Add(new ChatMessage
+            // Captured before any await. If the user starts or loads another session during the
+            // compression or the call, the summary and reply still go to the session that asked.
+            ChatSession session = Current;
+            session.Messages.Add(new ChatMessage
             {
                 Role = "user",
                 Content = userMessage,
@@ -243,13 +248,10 @@ namespace AITradeController.Services
             });
 
             // 长对话压缩
-            if (Current.Messages.Count > CompressThreshold)
-                await CompressHistoryAsync(config, overrideModel);
+            if (session.Messages.Count > CompressThreshold)
+                await CompressHistoryAsync(config, overrideModel, session);
 
-            var msgs = BuildModelMessages(config);
-            // Captured before awaiting. If the user starts or loads another session during the
-            // call, the reply still goes to the session that asked.
-            ChatSession session = Current;
+            var msgs = BuildModelMessages(config, session);
             string reply;
             try
             {
@@ -360,7 +362,7 @@ namespace AITradeController.Services
         /// Layout: one system message with all context, an optional second system message with the
         /// history summary, then the last 13 chat messages.
         /// </summary>
-        private List<(string role, string content)> BuildModelMessages(EAConfig config)
+        private List<(string role, string content)> BuildModelMessages(EAConfig config, ChatSession session)
         {
             var msgs = new List<(string, string)>();
 
@@ -532,22 +534,22 @@ namespace AITradeController.Services
                 sys.AppendLine(Truncate(_ordersDigest, 3000));
             }
 
-            if (!string.IsNullOrWhiteSpace(Current.ReportContext))
+            if (!string.IsNullOrWhiteSpace(session.ReportContext))
             {
                 sys.AppendLine();
                 sys.AppendLine("====== 本次会话基于的复盘报告 ======");
-                sys.AppendLine(Truncate(Current.ReportContext, 20000));
+                sys.AppendLine(Truncate(session.ReportContext, 20000));
             }
 
             msgs.Add(("system", sys.ToString()));
 
             // The summary covers messages older than the recent window. The full list stays in
-            // Current.Messages and is never trimmed.
-            if (!string.IsNullOrWhiteSpace(Current.HistorySummary))
-                msgs.Add(("system", "====== 本会话早前对话摘要 ======\n" + Current.HistorySummary));
+            // the session's Messages and is never trimmed.
+            if (!string.IsNullOrWhiteSpace(session.HistorySummary))
+                msgs.Add(("system", "====== 本会话早前对话摘要 ======\n" + session.HistorySummary));
 
             // 13 = the user message just added plus the 12 before it.
-            var recent = Current.Messages.TakeLast(KeepRecentMessages + 1).ToList();
+            var recent = session.Messages.TakeLast(KeepRecentMessages + 1).ToList();
             foreach (var m in recent)
             {
                 var content = m.Content;
@@ -560,23 +562,23 @@ namespace AITradeController.Services
             return msgs;
         }
 
-        private async Task CompressHistoryAsync(EAConfig config, string overrideModel)
+        private async Task CompressHistoryAsync(EAConfig config, string overrideModel, ChatSession session)
         {
             try
             {
                 // Everything but the newest 12 is summarized. For example, at 25 messages the
                 // first 13 go into the summary. Each message is cut to 500 chars first.
-                var old = Current.Messages.Take(Current.Messages.Count - KeepRecentMessages).ToList();
+                var old = session.Messages.Take(session.Messages.Count - KeepRecentMessages).ToList();
                 if (old.Count == 0) return;
                 var transcript = string.Join("\n", old.Select(m => (m.Role == "user" ? "用户" : "助手") + ": " + Truncate(m.Content, 500)));
                 var prompt = "把下面的对话压缩成不超过 300 字的要点摘要, 保留结论、数字和已达成的共识, 丢弃寒暄和过程。";
                 // The existing summary is fed back in, so each compression folds the older summary
                 // together with the new transcript.
-                var prev = string.IsNullOrWhiteSpace(Current.HistorySummary) ? "" : "已有摘要:\n" + Current.HistorySummary + "\n\n新增对话:\n";
+                var prev = string.IsNullOrWhiteSpace(session.HistorySummary) ? "" : "已有摘要:\n" + session.HistorySummary + "\n\n新增对话:\n";
                 var summary = await _ai.ChatAsync(config,
                     new List<(string, string)> { ("system", prompt), ("user", prev + transcript) },
                     overrideModel, 2048, null, default, OverrideApiKey);
-                Current.HistorySummary = summary;
+                session.HistorySummary = summary;
             }
             catch { }
         }
@@ -598,13 +600,16 @@ namespace AITradeController.Services
         public void AddMemoryNote(string note)
         {
             if (string.IsNullOrWhiteSpace(note)) return;
-            var notes = LoadMemoryNotes();
-            var line = $"[{DateTime.Now:MM-dd HH:mm}] {note.Trim()}";
-            // The duplicate check compares the whole line, timestamp included, so the same text
-            // added in a different minute is stored again.
-            if (notes.Any(n => n == line)) return;
-            notes.Add(line);
-            SaveMemoryNotes(notes);
+            lock (MemoryLock)
+            {
+                var notes = LoadMemoryNotes();
+                var line = $"[{DateTime.Now:MM-dd HH:mm}] {note.Trim()}";
+                // The duplicate check compares the whole line, timestamp included, so the same text
+                // added in a different minute is stored again.
+                if (notes.Any(n => n == line)) return;
+                notes.Add(line);
+                SaveMemoryNotes(notes);
+            }
         }
 
         private void SaveMemoryNotes(List<string> notes)
@@ -637,18 +642,21 @@ namespace AITradeController.Services
                 // An exact "无" reply means nothing worth keeping, and the file is left untouched.
                 if (result.Trim() == "无") return;
 
-                var notes = LoadMemoryNotes();
-                var date = DateTime.Now.ToString("MM-dd");
-                foreach (var line in result.Split('\n'))
+                lock (MemoryLock)
                 {
-                    // Strips leading bullet characters so notes are stored without '-' or '·'.
-                    var n = line.Trim().TrimStart('-', '·', ' ');
-                    // Lines under 4 chars are skipped. A note is also skipped if any stored note
-                    // already contains it, and that includes notes added earlier in this loop.
-                    if (n.Length < 4 || notes.Any(x => x.Contains(n))) continue;
-                    notes.Add($"[{date}] {n}");
+                    var notes = LoadMemoryNotes();
+                    var date = DateTime.Now.ToString("MM-dd");
+                    foreach (var line in result.Split('\n'))
+                    {
+                        // Strips leading bullet characters so notes are stored without '-' or '·'.
+                        var n = line.Trim().TrimStart('-', '·', ' ');
+                        // Lines under 4 chars are skipped. A note is also skipped if any stored note
+                        // already contains it, and that includes notes added earlier in this loop.
+                        if (n.Length < 4 || notes.Any(x => x.Contains(n))) continue;
+                        notes.Add($"[{date}] {n}");
+                    }
+                    SaveMemoryNotes(notes);
                 }
-                SaveMemoryNotes(notes);
             }
             catch { }
         }

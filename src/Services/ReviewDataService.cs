@@ -191,10 +191,10 @@ public class ReviewDataService
                 var ai2 = ai2Rows.Where(x => x.ai1Time == pick.timeText).OrderByDescending(x => x.time).FirstOrDefault();
                 // A default tuple's JsonElement has ValueKind Undefined; that is the no-match test
                 // here and below. The time fallback accepts AI-2 rows from 5 s before the AI-1
-                // round up to open + 30 s.
+                // round up to open + 30 s, or up to open + 2 min for a round from the relaxed window.
                 if (ai2.e.ValueKind == JsonValueKind.Undefined)
                     // 兼容旧档案: 没有 ai1Time 的, 退回按时间找
-                    ai2 = ai2Rows.Where(x => x.time <= strictLatest && x.time >= pick.time.AddSeconds(-5))
+                    ai2 = ai2Rows.Where(x => x.time <= (pick.time > strictLatest ? latest : strictLatest) && x.time >= pick.time.AddSeconds(-5))
                                  .OrderByDescending(x => x.time).FirstOrDefault();
                 if (ai2.e.ValueKind != JsonValueKind.Undefined)
                 {

@@ -46,10 +46,11 @@ public static class SystemUsageService
             _cacheDays = env?.Data?.Days ?? 30;
             _cacheAt = DateTime.Now;
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
             // A failure keeps the last counts and days if there are any. It stores an empty
-            // dictionary only when nothing was cached yet.
+            // dictionary only when nothing was cached yet. A cancelled call caches nothing and
+            // reaches the caller.
             _cache ??= new();
             _cacheAt = DateTime.Now.AddMinutes(-8); // 失败也别频繁重试: 120 秒后才再探
         }

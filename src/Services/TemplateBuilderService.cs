@@ -360,7 +360,7 @@ public static class TemplateBuilderService
         sb.AppendLine("arrow=0");
         sb.AppendLine("shift=0");
         sb.AppendLine("shift_y=0");
-        sb.AppendLine($"color={color},");
+        sb.AppendLine($"color={color}");
         sb.AppendLine("</graph>");
     }
 

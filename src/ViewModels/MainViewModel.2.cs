@@ -74,7 +74,7 @@ namespace AITradeController.ViewModels
                     // The follow is stored as pending before the command goes out. A fast reply
                     // then finds it, and a repeated open for the same key is skipped by the
                     // ContainsKey check above.
-                    _copy.Follows[key] = new CopyFollow { FixedLot = fixedLot, TeacherLots = fixedLot ? ev.Lots : 0, EventId = ev.Id, Symbol = ev.Symbol, LocalSymbol = local ?? "", Direction = ev.Direction, Lots = lots, Sl = _copy.CopySlTp ? ev.Sl : 0, Tp = _copy.CopySlTp ? ev.Tp : 0, Status = "pending", OpenedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") };
+                    _copy.Follows[key] = new CopyFollow { FixedLot = fixedLot, TeacherLots = ev.Lots, EventId = ev.Id, Symbol = ev.Symbol, LocalSymbol = local ?? "", Direction = ev.Direction, Lots = lots, Sl = _copy.CopySlTp ? ev.Sl : 0, Tp = _copy.CopySlTp ? ev.Tp : 0, Status = "pending", OpenedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") };
                     // This is fire-and-forget. A send failure only shows a toast, and the follow
                     // stays pending until CopyOnStatus marks it failed.
                     _ = SendCopy("copy_open", new() { ["ref"] = key, ["symbol"] = ev.Symbol, ["local_symbol"] = local ?? "", ["direction"] = ev.Direction, ["lots"] = lots, ["sl"] = _copy.CopySlTp ? ev.Sl : 0, ["tp"] = _copy.CopySlTp ? ev.Tp : 0, ["ref_price"] = ev.Price, ["max_dev_pct"] = _copy.MaxDeviationPct });
@@ -83,7 +83,9 @@ namespace AITradeController.ViewModels
                 {
                     if (!_copy.Follows.TryGetValue(key, out var q) || !(q.Status == "open" || q.Status == "pending" || q.Status == "closing")) continue;
                     double closeLots;
-                    if (q.FixedLot)
+                    // A follow that knows the teacher's lots closes its own share of them, so a follow
+                    // cut by MaxLots at open is not closed whole by a partial teacher close.
+                    if (q.FixedLot || q.TeacherLots > 0)
                     {
                         // TeacherLots is reduced only after this call, so the calculation sees the
                         // teacher's remaining lots from before this close.

@@ -333,6 +333,7 @@ public partial class MainViewModel : ObservableObject
                 // Written to the Documents folder; any failure here is swallowed so the toast
                 // above still stands.
                 var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "LorneTra");
+                Directory.CreateDirectory(dir);
                 File.AppendAllText(Path.Combine(dir, "exe_error.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] OpenUpdate:\n{ex}\n\n");
             }
             catch { /* best effort */ }

@@ -229,6 +229,16 @@ public class BridgeTests
             Assert.Contains("模型 model-x", report);
             Assert.Contains("已平仓 1 笔", report);
             Assert.DoesNotContain("反推", report);   // matched by the order's own prompt version
+
+            // A close without a reason is archived once; a restart's backfill does not append it again.
+            var log = Path.Combine(dir, "ai_log.jsonl");
+            File.AppendAllText(log, $"{{\"time\":\"{T(6)}\",\"seq\":3,\"event\":\"trade_close\",\"ticket\":1002,\"profit\":-2.0}}\n");
+            pump.Until(() => logs == 3);
+            File.AppendAllText(log, $"{{\"time\":\"{T(7)}\",\"seq\":4,\"event\":\"trade_open\",\"ticket\":1003}}\n");
+            new DecisionArchiveService(bridge).Start();
+            var orders = Path.Combine(archive.RootDir, "orders.jsonl");
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(orders).Contains("\"ticket\":1003"), 5000));   // the backfill got past 1002
+            Assert.Single(File.ReadAllLines(orders), l => l.Contains("\"ticket\":1002"));
         }
         finally { try { Directory.Delete(archive.RootDir, true); } catch { } }
     }

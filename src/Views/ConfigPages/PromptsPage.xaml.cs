@@ -300,12 +300,14 @@ namespace AITradeController.Views.ConfigPages
                 await vm.SaveConfigFromPageAsync();
                 configChanged = false;
                 // Reload errors are swallowed so they cannot reach the rollback path after the
-                // save succeeded.
+                // save succeeded; the box below says whether the reload went out.
+                var reloaded = false;
                 if (vm.ReloadPromptsCommand.CanExecute(null))
                 {
                     try
                     {
                         await vm.ReloadPromptsCommand.ExecuteAsync(null);
+                        reloaded = true;
                     }
                     catch
                     {
@@ -319,7 +321,7 @@ namespace AITradeController.Views.ConfigPages
                 LstPromptLibrary.SelectedItem = item;
                 MessageBox.Show(
                     $"✅ 已应用【{item.Name}】v{item.Version}\n\n" +
-                    $"原提示词备份:\n{backupPath}\n\nEA 已收到热重载指令。",
+                    $"原提示词备份:\n{backupPath}\n\n" + (reloaded ? "EA 已收到热重载指令。" : "热重载指令没有发出, EA 可能还在用旧提示词。"),
                     "应用成功",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);

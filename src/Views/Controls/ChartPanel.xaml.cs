@@ -493,7 +493,8 @@ namespace AITradeController.Views.Controls
                     }
                 }
             }
-            catch { }
+            // A file that cannot be read clears the stamp, so the next tick tries again.
+            catch { _archiveStamp = ""; }
         }
 
         /// <summary>

@@ -234,6 +234,8 @@ public partial class NewsPanel : System.Windows.Controls.UserControl
         try
         {
             var (ideas, scrapedAt) = await _svc.GetIdeasAsync(feedId);
+            // A slower load of a feed that is no longer selected leaves the list to the newer one.
+            if (((CmbFeed.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "cn_XAUUSD_recent") != feedId) return;
             IdeaList.ItemsSource = ideas;
             _lastIdeasLoad = DateTime.Now;
             TxtIdeasEmpty.Visibility = ideas.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
