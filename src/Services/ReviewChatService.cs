@@ -106,12 +106,15 @@ namespace AITradeController.Services
             }
         }
 
+        /// <summary>
+        /// Only a session with no messages takes the report. One already chatted in keeps its own,
+        /// and the review page's ask box opens a new session for a new report.
+        /// </summary>
         public void SetReportContext(string report)
         {
-            Current.ReportContext = report ?? "";
-            // Sessions with no messages are never written, so a report set before the first
-            // question lives only in memory.
-            if (Current.Messages.Count > 0) SaveSession(Current);
+            // Sessions with no messages are never written, so the report lives only in memory
+            // until the first question.
+            if (Current.Messages.Count == 0) Current.ReportContext = report ?? "";
         }
 
         public List<(string file, string summary)> ListSessions()

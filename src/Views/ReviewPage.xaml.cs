@@ -290,10 +290,8 @@ public partial class ReviewPage : UserControl
             TxtStatus.Text = "✅ 复盘完成, 已存档, 可在报告下方直接提问";
             // Order matters here. _running is still true while SaveReport refreshes the history
             // list and selects the new file, so CmbReportHistory_SelectionChanged ignores that
-            // selection and does not reload the report it just wrote. Only a session with no
-            // messages takes the new report; one already chatted in keeps its own, and the ask box
-            // opens a new session for the new report.
-            if (EnsureChat() is { } chat && chat.Current.Messages.Count == 0) chat.SetReportContext(TxtReport.Text);
+            // selection and does not reload the report it just wrote.
+            EnsureChat()?.SetReportContext(TxtReport.Text);
             SetReportForChat(TxtReport.Text);
             SaveReport(selected.Select(o => o.Ticket).ToList(), TxtReport.Text);
         }
@@ -474,7 +472,7 @@ public partial class ReviewPage : UserControl
             var text = doc.RootElement.TryGetProperty("text", out var t) ? t.GetString() ?? "" : "";
             SwitchTab(showReport: true);        // 看历史报告 = 到报告标签
             TxtReport.Text = text;
-            if (EnsureChat() is { } chat && chat.Current.Messages.Count == 0) chat.SetReportContext(text);   // 载入历史报告 = 空会话换上这份报告 (聊过的会话保留旧报告, 就此提问时另开新会话)
+            EnsureChat()?.SetReportContext(text);   // 载入历史报告 = 切换聊天上下文 (老会话仍可继续问旧报告)
             SetReportForChat(text);
             TxtStatus.Text = "已载入历史复盘报告";
         }
