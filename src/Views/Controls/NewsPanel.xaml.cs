@@ -21,21 +21,21 @@ namespace AITradeController.Views.Controls;
 /// 快讯/观点: TradingView → 按当前品种过滤，每3分钟后台刷新。
 /// 头部按钮可导航到独立的观点页面。
 /// </summary>
-public partial class NewsPanel : System.Windows.Controls.UserControl
+public partial class NewsPanel : UserControl
 {
     /// <summary>
     /// Amber tint for rows whose item reports IsRecent.
     /// </summary>
-    private static readonly System.Windows.Media.Brush RecentBg =
-        new System.Windows.Media.SolidColorBrush(
-            System.Windows.Media.Color.FromArgb(0x22, 0xFF, 0xC1, 0x07));
+    private static readonly Brush RecentBg =
+        new SolidColorBrush(
+            Color.FromArgb(0x22, 0xFF, 0xC1, 0x07));
     /// <summary>
     /// A non-null background keeps a row's empty area clickable for Item_Click, and alpha 0x01
     /// leaves it practically invisible.
     /// </summary>
-    private static readonly System.Windows.Media.Brush HitBg =
-        new System.Windows.Media.SolidColorBrush(
-            System.Windows.Media.Color.FromArgb(0x01, 0x00, 0x00, 0x00));
+    private static readonly Brush HitBg =
+        new SolidColorBrush(
+            Color.FromArgb(0x01, 0x00, 0x00, 0x00));
 
     /// <summary>
     /// Display values for one headline, worked out once so the template binds directly. Item keeps
@@ -49,11 +49,11 @@ public partial class NewsPanel : System.Windows.Controls.UserControl
         public string Source { get; init; } = "";
         public Visibility BreakingVisibility { get; init; } = Visibility.Collapsed;
         public Visibility BodyVisibility { get; init; } = Visibility.Collapsed;
-        public System.Windows.Media.Brush RowBackground { get; init; } = System.Windows.Media.Brushes.Transparent;
+        public Brush RowBackground { get; init; } = Brushes.Transparent;
     }
 
     private readonly TradingViewNewsService _svc = new();
-    private readonly System.Windows.Threading.DispatcherTimer _timer = new()
+    private readonly DispatcherTimer _timer = new()
     {
         Interval = TimeSpan.FromMinutes(3),
     };
@@ -67,7 +67,7 @@ public partial class NewsPanel : System.Windows.Controls.UserControl
         InitializeComponent();
 
         foreach (var (id, name) in TradingViewNewsService.IdeaFeeds)
-            CmbFeed.Items.Add(new System.Windows.Controls.ComboBoxItem
+            CmbFeed.Items.Add(new ComboBoxItem
                 { Content = name, Tag = id });
         // This raises SelectionChanged during construction, which Feed_Changed ignores because the
         // control is not loaded yet.
@@ -228,14 +228,14 @@ public partial class NewsPanel : System.Windows.Controls.UserControl
     private async Task LoadIdeasAsync()
     {
         // Used when no feed item is selected.
-        var feedId = (CmbFeed.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string
+        var feedId = (CmbFeed.SelectedItem as ComboBoxItem)?.Tag as string
             ?? "cn_XAUUSD_recent";
         TxtStatus.Text = "正在获取观点…";
         try
         {
             var (ideas, scrapedAt) = await _svc.GetIdeasAsync(feedId);
             // A slower load of a feed that is no longer selected leaves the list to the newer one.
-            if (((CmbFeed.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "cn_XAUUSD_recent") != feedId) return;
+            if (((CmbFeed.SelectedItem as ComboBoxItem)?.Tag as string ?? "cn_XAUUSD_recent") != feedId) return;
             IdeaList.ItemsSource = ideas;
             _lastIdeasLoad = DateTime.Now;
             TxtIdeasEmpty.Visibility = ideas.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
