@@ -95,7 +95,7 @@ public sealed class CandleChart : FrameworkElement
     {
         // 新数据与旧数据的时间范围有重叠时视为同一序列的增量刷新;
         // 若用户已向左回看历史,按新增 K 线根数平移右偏移,保持视窗不动。
-        var wasFollowing = _bars.Count > 0 && bars.Count > 0
+        var sameSeries = _bars.Count > 0 && bars.Count > 0
                            && bars[^1].Time >= _bars[0].Time
                            && bars[0].Time <= _bars[^1].Time;
         // Counts new bars past the old newest bar, walking back from the end. It is only needed
@@ -103,7 +103,7 @@ public sealed class CandleChart : FrameworkElement
         // Example: old series ends 10:05 and new ends 10:06, 10:07, so drift is 2 and offset 30
         // becomes 32, keeping the same bars on screen.
         var drift = 0;
-        if (wasFollowing && _rightOffset > 0)
+        if (sameSeries && _rightOffset > 0)
         {
             var oldLast = _bars[^1].Time;
             for (var i = bars.Count - 1; i >= 0 && bars[i].Time > oldLast; i--)
@@ -113,7 +113,7 @@ public sealed class CandleChart : FrameworkElement
         _bars = bars;
         _digits = digits;
         // A series that does not overlap the old one snaps back to the newest bars.
-        if (!wasFollowing)
+        if (!sameSeries)
         {
             _rightOffset = 0;
         }
@@ -152,7 +152,7 @@ public sealed class CandleChart : FrameworkElement
     /// <summary>
     /// Keeps the newest visible index within 0..Count-1.
     /// </summary>
-    private int _visibleOffsetSafe() => Math.Clamp(_rightOffset, 0, Math.Max(0, _bars.Count - 1));
+    private int VisibleOffsetSafe() => Math.Clamp(_rightOffset, 0, Math.Max(0, _bars.Count - 1));
 
     /// <summary>服务器时间戳按 TimeOffsetSec 偏移换算为显示时间。</summary>
     private DateTime DisplayTime(long serverUnix)
@@ -246,7 +246,7 @@ public sealed class CandleChart : FrameworkElement
 
         // last is the newest visible index. With fewer bars than _visibleBars, drawing starts at
         // index 0 and the right side stays empty.
-        int last = _bars.Count - 1 - _visibleOffsetSafe();
+        int last = _bars.Count - 1 - VisibleOffsetSafe();
         int first = Math.Max(0, last - _visibleBars + 1);
         // The width is split into _visibleBars + 8 slots, and the 8 stay blank right of the newest
         // bar. Example: plotW 864 at 120 bars gives 6.75 px per slot and 4.2 px candles.
@@ -254,10 +254,10 @@ public sealed class CandleChart : FrameworkElement
         double candleW = Math.Max(1, barW * 0.62);
 
         // ---- 价格范围:视窗内真实 K 线(最后一根用实时价)----
-        var @cur = _bars[^1];
-        double curClose = @cur.Close, curHigh = @cur.High, curLow = @cur.Low;
+        var cur = _bars[^1];
+        double curClose = cur.Close, curHigh = cur.High, curLow = cur.Low;
         // 仅当瞬时价在收盘价 2% 范围内时才用于当前 K 线显示,防止品种不符时 sym 数据污染图表。
-        var liveOk = LivePrice > 0 && Math.Abs(LivePrice - @cur.Close) / Math.Max(1e-9, @cur.Close) < 0.02;
+        var liveOk = LivePrice > 0 && Math.Abs(LivePrice - cur.Close) / Math.Max(1e-9, cur.Close) < 0.02;
         // Example: with a close of 100, live prices 98.1..101.9 are used and 102 is ignored.
         // Max(1e-9) guards a zero close.
         if (liveOk) {
@@ -476,7 +476,7 @@ public sealed class CandleChart : FrameworkElement
         // When panned back, the current price can fall outside the range. Then no line and no
         // fixed tag are drawn.
         if (lpY >= 0 && lpY <= plotH) {
-            var liveUp = curClose >= @cur.Open;
+            var liveUp = curClose >= cur.Open;
             var liveBrush = liveOk ? (liveUp ? UpBrush : DownBrush) : LastPriceBrush;
             var liveLine = liveOk ? (liveUp ? Color.FromRgb(0x26, 0xA6, 0x9A) : Color.FromRgb(0xEF, 0x53, 0x50)) : Color.FromRgb(0xFF, 0xC1, 0x07);
             dc.DrawLine(MakePen(liveLine, 1, true), new Point(0, lpY), new Point(plotW, lpY));
@@ -574,8 +574,8 @@ public sealed class CandleChart : FrameworkElement
             dc.DrawLine(CrossPen, new Point(hx, 0), new Point(hx, plotH));
             dc.DrawLine(CrossPen, new Point(0, hy), new Point(plotW, hy));
             // Inverse of YOf: y 0 gives pMax and plotH gives pMin.
-            var hp2 = pMin + (plotH - hp.Y) / plotH * span;
-            var hpLbl = Format(hp2.ToString("F" + _digits, CultureInfo.InvariantCulture), 10, Brushes.White);
+            var hoverPrice = pMin + (plotH - hp.Y) / plotH * span;
+            var hpLbl = Format(hoverPrice.ToString("F" + _digits, CultureInfo.InvariantCulture), 10, Brushes.White);
             dc.DrawRectangle(new SolidColorBrush(Color.FromRgb(0x37, 0x47, 0x4F)), null, new Rect(plotW + 1, hy - 8, AxisWidth - 2, 16));
             dc.DrawText(hpLbl, new Point(plotW + 5, hy - 7));
             if (hovIdx >= first && hovIdx <= last)
@@ -683,10 +683,9 @@ public sealed class CandleChart : FrameworkElement
         var sellRow = new Dictionary<int, int>();
         // Within a bar, holds come after buys and sells. Holds count in buyRow, so they stack
         // below any buy arrows.
-        foreach (var (key, bufRaw) in agg.OrderBy(g => g.Key.BarIdx).ThenBy(g => g.Key.Kind == ChartMarkerKind.AiHold ? 1 : 0))
+        foreach (var (key, buf) in agg.OrderBy(g => g.Key.BarIdx).ThenBy(g => g.Key.Kind == ChartMarkerKind.AiHold ? 1 : 0))
         {
             var (i, kind) = key;
-            var buf = bufRaw;
             // 组内只保留最新一条作为代表(同柱同方向的信号彼此高度相关), 同时收集全部时间点到 Detail
             var rep = buf[^1];
             var b = _bars[i];
