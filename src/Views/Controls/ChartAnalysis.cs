@@ -60,10 +60,10 @@ namespace AITradeController.Views.Controls
             double sAi = (ai.Up1 - ai.Up0 + (ai.Lo1 - ai.Lo0)) / 2.0 / (x1 - x0);
             // The 0.04·ATR floor keeps a band open when the drawn channel is flat.
             double band = Math.Max(0.5 * Math.Abs(sAi), 0.04 * atr);
-            var (piv, bot) = Pivots(bars, 2);
+            var (top, bot) = Pivots(bars, 2);
             // The drawn slope is always a candidate and always lies inside the band.
             var slopes = new List<double> { sAi };
-            AddPairSlopes(bars, piv, x0, x1, b => b.High, slopes);
+            AddPairSlopes(bars, top, x0, x1, b => b.High, slopes);
             AddPairSlopes(bars, bot, x0, x1, b => b.Low, slopes);
             var best = TightChannel(bars, x0, x1, atr, slopes.Where(s => Math.Abs(s - sAi) <= band));
             if (best == null) return null;
@@ -82,7 +82,7 @@ namespace AITradeController.Views.Controls
             double atr = Atr(bars);
             if (atr <= 0) return null;
             int n = bars.Count;
-            var (piv, bot) = Pivots(bars, 2);
+            var (top, bot) = Pivots(bars, 2);
             ChartChannel best = null;
             double bestScore = double.MinValue;
             foreach (var len in new[] { 40, 60, 90, 120, 160, 200 })
@@ -92,13 +92,13 @@ namespace AITradeController.Views.Controls
                 if (len > n - 5) continue;
                 int x0 = n - len, x1 = n - 1;
                 var slopes = new List<double>();
-                AddPairSlopes(bars, piv, x0, x1, b => b.High, slopes);
+                AddPairSlopes(bars, top, x0, x1, b => b.High, slopes);
                 AddPairSlopes(bars, bot, x0, x1, b => b.Low, slopes);
                 var tight = TightChannel(bars, x0, x1, atr, slopes.Where(s => Math.Abs(s) <= 0.45 * atr));
                 if (tight == null) continue;
                 var (width, slope, cu, cl) = tight.Value;
                 if (width < 2 * atr || width > 10 * atr) continue;
-                int dHigh = Spaced(piv.Where(k => k >= x0 && Math.Abs(bars[k].High - (cu + slope * (k - x0))) <= 0.4 * atr).ToList(), 4).Count;
+                int dHigh = Spaced(top.Where(k => k >= x0 && Math.Abs(bars[k].High - (cu + slope * (k - x0))) <= 0.4 * atr).ToList(), 4).Count;
                 int dLow = Spaced(bot.Where(k => k >= x0 && Math.Abs(bars[k].Low - (cl + slope * (k - x0))) <= 0.4 * atr).ToList(), 4).Count;
                 if (dHigh < 1 || dLow < 1 || dHigh + dLow < 4) continue;
                 // Example: 3 high and 2 low touches, len 120, n 300, width 5·ATR give 5 + 0.8 −
@@ -129,21 +129,21 @@ namespace AITradeController.Views.Controls
         {
             (double width, double slope, double chUp, double lo)? best = null;
             // An empty slope sequence leaves best null.
-            var di = new double[x1 - x0 + 1];
+            var dh = new double[x1 - x0 + 1];
             var dl = new double[x1 - x0 + 1];
             foreach (var slope in slopes)
             {
                 for (int x = x0; x <= x1; x++)
                 {
-                    di[x - x0] = bars[x].High - slope * (x - x0);
+                    dh[x - x0] = bars[x].High - slope * (x - x0);
                     dl[x - x0] = bars[x].Low - slope * (x - x0);
                 }
-                Array.Sort(di);
+                Array.Sort(dh);
                 Array.Sort(dl);
                 // Needs at least two bars in the range; both callers guarantee a span of at least
                 // 15. The arrays are fully rewritten for each slope, so sorting them in place is
                 // harmless.
-                double d1 = di[di.Length - 1], d2 = di[di.Length - 2];
+                double d1 = dh[dh.Length - 1], d2 = dh[dh.Length - 2];
                 double e1 = dl[0], e2 = dl[1];
                 // 最外一点比次外一点突出超过 0.8·ATR 时视为孤立尖刺,改用次外一点
                 double chUp = d1 - d2 > 0.8 * atr ? d2 : d1;
