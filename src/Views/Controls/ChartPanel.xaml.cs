@@ -50,7 +50,7 @@ namespace AITradeController.Views.Controls
         /// <summary>
         /// Money per point per lot, learned from a live position; 0 until known.
         /// </summary>
-        private double _usdPerPointPerLot;
+        private double _moneyPerPointPerLot;
 
         private readonly DispatcherTimer _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
 
@@ -932,8 +932,8 @@ namespace AITradeController.Views.Controls
                 if (point <= 0) return "";
                 double pts = Math.Abs(priceDiff) / point;
                 string text = $"{pts:0} 点";
-                if (_usdPerPointPerLot > 0)
-                    text += $" ≈ {pts * _usdPerPointPerLot * lotsUsed:0.00} {ccy}";
+                if (_moneyPerPointPerLot > 0)
+                    text += $" ≈ {pts * _moneyPerPointPerLot * lotsUsed:0.00} {ccy}";
                 return text;
             }
 
@@ -948,7 +948,7 @@ namespace AITradeController.Views.Controls
                 && status.Position.Lots > 0 && Math.Abs(status.Position.ProfitPips) >= 50)
             {
                 double perPoint = Math.Abs(status.Position.Profit) / Math.Abs(status.Position.ProfitPips) / status.Position.Lots;
-                if (perPoint > 0 && double.IsFinite(perPoint)) _usdPerPointPerLot = perPoint;
+                if (perPoint > 0 && double.IsFinite(perPoint)) _moneyPerPointPerLot = perPoint;
             }
             // Suggestion money estimates use the configured lot size, defaulting to 0.01.
             double lotSize = _vm?.Config?.Trading?.LotSize > 0 ? _vm.Config.Trading.LotSize : 0.01;
