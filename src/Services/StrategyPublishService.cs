@@ -129,8 +129,7 @@ public static class StrategyPublishService
         body["exe_version"] = AppInfo.Version;
         body["machine"] = UpdateService.MachineTag();
         using var req = new HttpRequestMessage(HttpMethod.Post, Url) { Content = JsonContent.Create(body) };
-        var v = AppInfo.Version;
-        req.Headers.UserAgent.ParseAdd("LorneTra-Controller/" + v);
+        req.Headers.UserAgent.ParseAdd("LorneTra-Controller/" + AppInfo.Version);
         using var resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
         var s = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         Envelope<T>? env;
