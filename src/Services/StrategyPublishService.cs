@@ -4,6 +4,8 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace AITradeController.Services;
 
@@ -122,8 +124,8 @@ public static class StrategyPublishService
     /// still parsed. Only an unreadable body or a literal null throws, with the status in the
     /// message.
     /// </summary>
-    private static async System.Threading.Tasks.Task<(int Code, string Msg, T? Data)> PostAsync<T>(
-        Dictionary<string, object> body, System.Threading.CancellationToken ct)
+    private static async Task<(int Code, string Msg, T? Data)> PostAsync<T>(
+        Dictionary<string, object> body, CancellationToken ct)
     {
         body["channel"] = "pro";
         body["exe_version"] = AppInfo.Version;
@@ -146,9 +148,9 @@ public static class StrategyPublishService
     }
 
     /// <summary>上架门禁。业绩不合格时 Ok=false 且带原因, 不是错误</summary>
-    public static async System.Threading.Tasks.Task<GateResult> CheckAsync(
+    public static async Task<GateResult> CheckAsync(
         string packJson, long account, string name, string description,
-        System.Threading.CancellationToken ct = default)
+        CancellationToken ct = default)
     {
         // The account goes out as a JSON string, not a number.
         var (code, msg, data) = await PostAsync<GateResult>(new Dictionary<string, object>
@@ -167,9 +169,9 @@ public static class StrategyPublishService
     }
 
     /// <summary>正式上架; 服务器返回 2001 时同样视为成功, 不报错。access 按 vipOnly 取 vip 或 free。</summary>
-    public static async System.Threading.Tasks.Task<GateResult> PublishAsync(
+    public static async Task<GateResult> PublishAsync(
         string packJson, long account, string name, string author, string description,
-        bool vipOnly, System.Threading.CancellationToken ct = default)
+        bool vipOnly, CancellationToken ct = default)
     {
         var (code, msg, data) = await PostAsync<GateResult>(new Dictionary<string, object>
         {
@@ -189,7 +191,7 @@ public static class StrategyPublishService
         return data;
     }
 
-    public static async System.Threading.Tasks.Task<Mine> MineAsync(long account, System.Threading.CancellationToken ct = default)
+    public static async Task<Mine> MineAsync(long account, CancellationToken ct = default)
     {
         var (code, msg, data) = await PostAsync<Mine>(new Dictionary<string, object>
         {
@@ -202,8 +204,8 @@ public static class StrategyPublishService
     }
 
     /// <summary>举报。返回 (消息, 本次是否刚被下架)</summary>
-    public static async System.Threading.Tasks.Task<(string Message, bool Hidden)> ReportAsync(
-        int itemId, long account, string reason, System.Threading.CancellationToken ct = default)
+    public static async Task<(string Message, bool Hidden)> ReportAsync(
+        int itemId, long account, string reason, CancellationToken ct = default)
     {
         var (code, msg, data) = await PostAsync<JsonElement>(new Dictionary<string, object>
         {
@@ -221,7 +223,7 @@ public static class StrategyPublishService
     }
 
     /// <summary>作者下架/重新上架; 返回是否下架</summary>
-    public static async System.Threading.Tasks.Task<bool> HideAsync(int itemId, long account, System.Threading.CancellationToken ct = default)
+    public static async Task<bool> HideAsync(int itemId, long account, CancellationToken ct = default)
     {
         var (code, msg, data) = await PostAsync<JsonElement>(new Dictionary<string, object>
         {

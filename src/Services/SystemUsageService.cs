@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace AITradeController.Services;
 
@@ -26,8 +28,8 @@ public static class SystemUsageService
     private static int _cacheDays = 30;
     private static DateTime _cacheAt = DateTime.MinValue;
 
-    public static async System.Threading.Tasks.Task<(Dictionary<string, int> Counts, int Days)> GetAsync(
-        System.Threading.CancellationToken ct = default)
+    public static async Task<(Dictionary<string, int> Counts, int Days)> GetAsync(
+        CancellationToken ct = default)
     {
         // Results are reused for 10 minutes from _cacheAt, including an empty result.
         if (_cache != null && DateTime.Now - _cacheAt < TimeSpan.FromMinutes(10))
