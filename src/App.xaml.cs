@@ -19,7 +19,7 @@ public partial class App : Application
     // startup.
     DispatcherUnhandledException += OnDispatcherUnhandled;
     AppDomain.CurrentDomain.UnhandledException += OnDomainUnhandled;
-    System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnTaskUnobserved;
+    TaskScheduler.UnobservedTaskException += OnTaskUnobserved;
   }
 
   protected override void OnStartup(StartupEventArgs e)
@@ -46,7 +46,7 @@ public partial class App : Application
     WriteLog("DomainUnhandled", e.ExceptionObject as Exception);
   }
 
-  private void OnTaskUnobserved(object? sender, System.Threading.Tasks.UnobservedTaskExceptionEventArgs e)
+  private void OnTaskUnobserved(object? sender, UnobservedTaskExceptionEventArgs e)
   {
     WriteLog("TaskUnobserved", e.Exception);
     e.SetObserved();

@@ -52,7 +52,7 @@ public static class AppInfo
 
     // InformationalVersion 形如 "3.3.8.34+2026-06-29T20:55:01Z": 取 '+' 之后的部分解析为编译日期,
     // 解析失败时保留当前日期。
-    var info = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+    var info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                   ?.InformationalVersion;
     if (!string.IsNullOrEmpty(info))
     {

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         }
         try
         {
-            var disclaimer = new AITradeController.Views.Dialogs.DisclaimerDialog();
+            var disclaimer = new DisclaimerDialog();
             // ShowDialog returns a nullable bool, so only an explicit true goes on; closing the
             // dialog counts as refusal.
             if (disclaimer.ShowDialog() != true)
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
 
     private (string BridgeDir, MT5Binding? Binding) PromptUserSelect()
     {
-        var dlg = new AITradeController.Views.Dialogs.MT5SelectDialog();
+        var dlg = new MT5SelectDialog();
         // Cancel or an empty selection gives an empty folder, so the caller falls back to
         // Documents.
         if (dlg.ShowDialog() != true || dlg.SelectedInstance == null)

@@ -83,7 +83,7 @@ public static class MT5BindingStore
     }
 
     /// <summary>从一个活跃实例构造绑定记录 (主界面锁定实例后的"落盘"动作)。</summary>
-    public static MT5Binding FromInstance(AITradeController.Services.MT5Instance inst) => new()
+    public static MT5Binding FromInstance(MT5Instance inst) => new()
     {
         Hash = inst.Hash,
         DataDir = inst.DataDir,
