@@ -235,8 +235,8 @@ public partial class MainWindow : Window
         base.OnSourceInitialized(e);
         // The window handle exists only from OnSourceInitialized on, so the hook cannot be added
         // earlier.
-        var hwn = new WindowInteropHelper(this).Handle;
-        HwndSource.FromHwnd(hwn)?.AddHook(WindowProc);
+        var hwnd = new WindowInteropHelper(this).Handle;
+        HwndSource.FromHwnd(hwnd)?.AddHook(WindowProc);
     }
 
     private IntPtr WindowProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
