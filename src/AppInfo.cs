@@ -25,7 +25,7 @@ public static class AppInfo
   public static string Version   { get; }      // 例 "3.5"
   public static string BuildDate { get; }      // 例 "2026-06-29"
 
-  public static string BrandSeries  => $"操盘AI";
+  public static string BrandSeries  => "操盘AI";
   public static string BrandVersion => $"操盘AI {Version}";
   public static string WindowTitle     => $"{BrandSeries} — caopanai.com";
   public static string DisclaimerTitle => $"免责声明与风险提示 - {BrandSeries}";
