@@ -25,7 +25,7 @@ public static class AppInfo
   public static string Version   { get; }      // 例 "3.5"
   public static string BuildDate { get; }      // 例 "2026-06-29"
 
-  public static string BrandSeries  => $"操盘AI";
+  public static string BrandSeries  => "操盘AI";
   public static string BrandVersion => $"操盘AI {Version}";
   public static string WindowTitle     => $"{BrandSeries} — caopanai.com";
   public static string DisclaimerTitle => $"免责声明与风险提示 - {BrandSeries}";
@@ -52,7 +52,7 @@ public static class AppInfo
 
     // InformationalVersion 形如 "3.3.8.34+2026-06-29T20:55:01Z": 取 '+' 之后的部分解析为编译日期,
     // 解析失败时保留当前日期。
-    var info = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+    var info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                   ?.InformationalVersion;
     if (!string.IsNullOrEmpty(info))
     {

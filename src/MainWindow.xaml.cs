@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         }
         try
         {
-            var disclaimer = new AITradeController.Views.Dialogs.DisclaimerDialog();
+            var disclaimer = new DisclaimerDialog();
             // ShowDialog returns a nullable bool, so only an explicit true goes on; closing the
             // dialog counts as refusal.
             if (disclaimer.ShowDialog() != true)
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
 
     private (string BridgeDir, MT5Binding? Binding) PromptUserSelect()
     {
-        var dlg = new AITradeController.Views.Dialogs.MT5SelectDialog();
+        var dlg = new MT5SelectDialog();
         // Cancel or an empty selection gives an empty folder, so the caller falls back to
         // Documents.
         if (dlg.ShowDialog() != true || dlg.SelectedInstance == null)
@@ -235,8 +235,8 @@ public partial class MainWindow : Window
         base.OnSourceInitialized(e);
         // The window handle exists only from OnSourceInitialized on, so the hook cannot be added
         // earlier.
-        var hwn = new WindowInteropHelper(this).Handle;
-        HwndSource.FromHwnd(hwn)?.AddHook(WindowProc);
+        var hwnd = new WindowInteropHelper(this).Handle;
+        HwndSource.FromHwnd(hwnd)?.AddHook(WindowProc);
     }
 
     private IntPtr WindowProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
