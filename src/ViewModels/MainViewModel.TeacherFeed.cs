@@ -490,9 +490,9 @@ public partial class MainViewModel : ObservableObject
                     // positive profit and red for a loss.
                     string accent = latest.Kind == "open" ? "#19C2FF"
                         : (latest.Kind == "close" ? (latest.Profit >= 0 ? "#8BC34A" : "#FF7A7A") : "#FFC107");
-                    string bg = "🤖 AI 教学动态 · " + t.Title;
+                    string title = "🤖 AI 教学动态 · " + t.Title;
                     // A toast failure must not stop the copy processing below.
-                    try { TeacherToastWindow.Show(bg, body, t.LiveUrl, accent); }
+                    try { TeacherToastWindow.Show(title, body, t.LiveUrl, accent); }
                     catch { }
                 }
                 // Catch-up events come first and duplicates by id are dropped, so each event

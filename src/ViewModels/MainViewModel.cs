@@ -227,11 +227,11 @@ public partial class MainViewModel : ObservableObject
         get
         {
             var today = DateTime.Now.ToString("yyyy-MM-dd");
-            var js = _copy.Follows.Values;
+            var follows = _copy.Follows.Values;
             // This relies on OpenedAt/ClosedAt starting with yyyy-MM-dd. A follow opened and
             // closed today counts once.
-            var done = js.Count(f => f.OpenedAt.StartsWith(today) || f.ClosedAt.StartsWith(today));
-            var open = js.Count(f => f.Status == "open" || f.Status == "pending" || f.Status == "closing");
+            var done = follows.Count(f => f.OpenedAt.StartsWith(today) || f.ClosedAt.StartsWith(today));
+            var open = follows.Count(f => f.Status == "open" || f.Status == "pending" || f.Status == "closing");
             // A loss recorded on an earlier day shows as 0.
             var loss = _copy.DailyDate == today ? _copy.DailyLoss : 0;
             var today2 = $"今天跟了 {done} 笔";   // 策略档案没有"跟单"这个词
@@ -318,7 +318,7 @@ public partial class MainViewModel : ObservableObject
         {
             var f = kv.Value;
             var dir = f.Direction == "buy" ? "Buy" : f.Direction == "sell" ? "Sell" : f.Direction;
-            var slym = string.IsNullOrEmpty(f.LocalSymbol) || f.LocalSymbol == f.Symbol ? f.Symbol : $"{f.Symbol}→{f.LocalSymbol}";
+            var symText = string.IsNullOrEmpty(f.LocalSymbol) || f.LocalSymbol == f.Symbol ? f.Symbol : $"{f.Symbol}→{f.LocalSymbol}";
             var (st, col) = f.Status switch
             {
                 "open" => ("持仓中", "#19C2FF"),
@@ -335,7 +335,7 @@ public partial class MainViewModel : ObservableObject
             {
                 Ref = kv.Key,
                 Time = time,
-                Text = $"{dir} {slym} {f.Lots:0.00} 手" + (f.Price > 0 ? $" @ {f.Price}" : "")
+                Text = $"{dir} {symText} {f.Lots:0.00} 手" + (f.Price > 0 ? $" @ {f.Price}" : "")
                        + (string.IsNullOrEmpty(f.Note) ? "" : " · " + CopyWords(f.Note)),
                 StatusLabel = st,
                 StatusColor = col,
