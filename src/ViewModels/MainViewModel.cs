@@ -234,8 +234,7 @@ public partial class MainViewModel : ObservableObject
             var open = follows.Count(f => f.Status == "open" || f.Status == "pending" || f.Status == "closing");
             // A loss recorded on an earlier day shows as 0.
             var loss = _copy.DailyDate == today ? _copy.DailyLoss : 0;
-            var today2 = $"今天跟了 {done} 笔";   // 策略档案没有"跟单"这个词
-            return CW(today2, $"今天开了 {done} 笔")
+            return CW($"今天跟了 {done} 笔", $"今天开了 {done} 笔")   // 策略档案没有"跟单"这个词
                  + $" · 持仓中 {open} 张 · 今日已平盈亏 {(loss >= 0 ? "+" : "")}{loss:0.00}"
                  + (_copy.DailyMaxLoss > 0 ? $" (上限 -{_copy.DailyMaxLoss:0.##})" : "");
         }
