@@ -262,7 +262,7 @@ namespace AITradeController.ViewModels
                     else
                         System.Media.SystemSounds.Exclamation.Play();
                 }
-                var w = System.Windows.Application.Current?.MainWindow;
+                var w = Application.Current?.MainWindow;
                 // Flashing happens only when the main window is not active.
                 if (w != null && !w.IsActive)
                     FlashWindow(new System.Windows.Interop.WindowInteropHelper(w).Handle, true);

@@ -24,9 +24,9 @@ public partial class MainViewModel : ObservableObject
     private int _cloudBusy;
     private long _copyAccount;
     private bool _copyAllowedNow;
-    private CommunityToolkit.Mvvm.Input.IRelayCommand? _openCopySettings;
-    private CommunityToolkit.Mvvm.Input.IRelayCommand? _toggleCopyPause;
-    private CommunityToolkit.Mvvm.Input.IRelayCommand? _copyOff;
+    private IRelayCommand? _openCopySettings;
+    private IRelayCommand? _toggleCopyPause;
+    private IRelayCommand? _copyOff;
     private readonly BridgeService _bridge;
     [ObservableProperty] private bool _isConnected;
     [ObservableProperty] private MT5Binding? _currentBinding;
@@ -50,12 +50,12 @@ public partial class MainViewModel : ObservableObject
     private bool _teacherPicking;
     private long _teacherSinceId;
     private long _teacherSeenId;
-    private CommunityToolkit.Mvvm.Input.IRelayCommand? _openTeacherLive;
-    private CommunityToolkit.Mvvm.Input.IRelayCommand? _pickTeacher;
-    private CommunityToolkit.Mvvm.Input.IRelayCommand? _goTeacherPage;
-    private CommunityToolkit.Mvvm.Input.IRelayCommand? _copyInviteCode;
-    private CommunityToolkit.Mvvm.Input.IRelayCommand? _copyLiveUrl;
-    private CommunityToolkit.Mvvm.Input.IRelayCommand? _openGuideVideo;
+    private IRelayCommand? _openTeacherLive;
+    private IRelayCommand? _pickTeacher;
+    private IRelayCommand? _goTeacherPage;
+    private IRelayCommand? _copyInviteCode;
+    private IRelayCommand? _copyLiveUrl;
+    private IRelayCommand? _openGuideVideo;
     [ObservableProperty] private bool _updateAvailable;
     private DispatcherTimer? _updateTimer;
     private bool _updateToastShown;
@@ -253,9 +253,9 @@ public partial class MainViewModel : ObservableObject
         : (DeclPlain
             ? "这里展示的是 AI 教学的运行记录, 仅供学习交流, 不构成任何投资建议, 过去的盈利不代表将来。没有开启策略时, 本软件不会根据 AI 教学的动作在您的账户上下单、平仓或改止损。您的交易由您自己独立判断, 盈亏自负。"
             : "这里展示的是代理 AI 教学盘的运行记录, 仅供学习交流, 不构成任何投资建议, 过去的盈利不代表将来。本软件不提供任何跟单功能, 不会根据教学盘的动作在你的账户上下单、平仓或改止损。你的交易由你自己独立判断, 盈亏自负。");
-    public CommunityToolkit.Mvvm.Input.IRelayCommand OpenCopySettingsCommand => _openCopySettings ??= new RelayCommand(OpenCopySettings);
-    public CommunityToolkit.Mvvm.Input.IRelayCommand ToggleCopyPauseCommand => _toggleCopyPause ??= new RelayCommand(ToggleCopyPause);      // ▶/⏸ 也是开关 — 关就是暂停
-    public CommunityToolkit.Mvvm.Input.IRelayCommand CopyOffCommand => _copyOff ??= new RelayCommand(() => CopyOffAsync(CW("你关闭了跟单", "你关闭了策略")));              // 关就是彻底关了
+    public IRelayCommand OpenCopySettingsCommand => _openCopySettings ??= new RelayCommand(OpenCopySettings);
+    public IRelayCommand ToggleCopyPauseCommand => _toggleCopyPause ??= new RelayCommand(ToggleCopyPause);      // ▶/⏸ 也是开关 — 关就是暂停
+    public IRelayCommand CopyOffCommand => _copyOff ??= new RelayCommand(() => CopyOffAsync(CW("你关闭了跟单", "你关闭了策略")));              // 关就是彻底关了
     public bool CopyTodayVisible => _copy.Enabled && !CopyStrat;
     public bool CopyListVisible => !CopyStrat;                              // 跟单明细列表 (策略不逐笔记)
     public string CopySettingsTip => CW("手数倍数 / 单笔上限 / 同时上限 / 每日最多亏 / 止损止盈 / 品种对应",
@@ -343,7 +343,7 @@ public partial class MainViewModel : ObservableObject
             });
         }
     }
-    private void CopySyncWording(AITradeController.Services.LicenseCheckService.TeacherInfo? t)
+    private void CopySyncWording(LicenseCheckService.TeacherInfo? t)
     {
         if (t == null || t.IsSelf) return;
         // Any value other than "strategy" falls back to copy wording. A null or self teacher
@@ -351,7 +351,7 @@ public partial class MainViewModel : ObservableObject
         var want = t.CopyWording == "strategy" ? "strategy" : "";
         if ((_copy.Wording ?? "") != want) { _copy.Wording = want; CopySave(); }
     }
-    private void CopyOnTeacher(long account, AITradeController.Services.LicenseCheckService.TeacherInfo? t)
+    private void CopyOnTeacher(long account, LicenseCheckService.TeacherInfo? t)
     {
         CopyLoad(account);
         // A null or self teacher never allows copying.
@@ -370,7 +370,7 @@ public partial class MainViewModel : ObservableObject
                 _copy.TeacherId = 0; CopySave();
                 _ = Task.Run(async () =>
                 {
-                    try { await AITradeController.Services.LicenseCheckService.CopySetAsync(account, "", false); } catch { }
+                    try { await LicenseCheckService.CopySetAsync(account, "", false); } catch { }
                 });
                 Toast(CW("教学盘换了 (代理调整或原教学盘停用), 跟单已关闭。原来跟的仓不会自动平, 请自己处理; 要跟新教学盘请重新勾品种。",
                          "教学盘换了 (代理调整或原教学盘停用), 策略已关闭。原来开的仓不会自动平, 请自己处理; 要用新教学盘请重新勾品种。"), "#FFC107");
