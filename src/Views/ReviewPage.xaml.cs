@@ -245,7 +245,7 @@ public partial class ReviewPage : UserControl
         _reviewCts = new CancellationTokenSource();
         var ct = _reviewCts.Token;
         TxtReviewBtn.Text = "取消复盘";
-        SwitchTab(showReport: true);            // 复盘进行中 / 出结果时自动弹到报告 (PART E 双标签改动)
+        SwitchTab(showReport: true);            // 复盘进行中 / 出结果时自动弹到报告
         // The old report is dropped first, which hides the ask panel until the new result arrives.
         SetReportForChat("");                   // 旧报告作废, 复盘出新结果再结合到聊天上下文
         var reviewModel = TxtReviewModel.Text.Trim();
@@ -321,7 +321,7 @@ public partial class ReviewPage : UserControl
     }
 
     /// <summary>
-    /// 按 prompt 版本对比战绩 (PART 13 改动 3)
+    /// 按 prompt 版本对比战绩
     ///
     /// 这次复盘的订单可能横跨多个 prompt 版本 (改了提示词之后出新单),
     /// AI-1/AI-2 是按不同的提示词分析的, 要把每个组对应的实际生效提示词都交给它。
@@ -391,7 +391,7 @@ public partial class ReviewPage : UserControl
 
     /// <summary>
     /// 复盘结束把本次报告连订单号一起存到 {档案目录}\review_reports\report_*.json,
-    /// 留档以便日后对比"什么改动效果更好"(PART B 改动3)。存完刷新报告历史下拉框。
+    /// 留档以便日后对比"什么改动效果更好"。存完刷新报告历史下拉框。
     /// </summary>
     private void SaveReport(List<long> tickets, string text)
     {
@@ -492,7 +492,7 @@ public partial class ReviewPage : UserControl
             if (data == null) return;
             SwitchTab(showReport: true);        // 诊断结果出在报告标签, 点了就跳过去
             TxtReport.Text = data.BuildIdleDiagnosis(3);
-            SetReportForChat(TxtReport.Text);   // 结合聊天 (PART O)
+            SetReportForChat(TxtReport.Text);   // 结合聊天
             TxtStatus.Text = "";
         }
         catch (Exception ex)
@@ -528,7 +528,7 @@ public partial class ReviewPage : UserControl
         catch { }
     }
 
-    // ============ 报告 / 聊天 双标签 (PART O: 分开显示, 左右对比) ============
+    // ============ 报告 / 聊天 双标签 (分开显示, 左右对比) ============
 
     private void BtnTabReport_Click(object sender, RoutedEventArgs e) => SwitchTab(showReport: true);
     private void BtnTabChat_Click(object sender, RoutedEventArgs e) => SwitchTab(showReport: false);
@@ -557,7 +557,7 @@ public partial class ReviewPage : UserControl
         PnlReportAsk.Visibility = _reportForChat.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    // ============ 报告区: ③ 就况提问 ============
+    // ============ 报告区: 就况提问 ============
 
     private void TxtReportAsk_PreviewKeyDown(object sender, KeyEventArgs e)
     {
