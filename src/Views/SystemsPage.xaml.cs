@@ -630,9 +630,9 @@ public partial class SystemsPage : UserControl
     {
         // bad lists the library files that could not be read. Their names are shown next to the
         // count.
-        var pruned = StrategyPackService.LoadLibrary(out var bad);
+        var items = StrategyPackService.LoadLibrary(out var bad);
         var applied = Vm?.Config?.Prompts?.AppliedSystemId ?? "";
-        var cards = pruned.Select(i => new PackCard
+        var cards = items.Select(i => new PackCard
         {
             FilePath = i.Path,
             Pack = i.Pack,
