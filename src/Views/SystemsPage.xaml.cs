@@ -1181,8 +1181,8 @@ public partial class SystemsPage : UserControl
                 UpgradeVip_Click(sender, e);
             return;
         }
-        // The position is checked three times: here, after the confirmation (1061), and just
-        // before saving (1118). The confirmation and the await in between give the EA time to open
+        // The position is checked three times: here, after the confirmation, and just
+        // before saving. The confirmation and the await in between give the EA time to open
         // a trade.
         if (vm.Status?.Position?.HasPosition ?? false)
         {
