@@ -57,7 +57,7 @@ public partial class StudioPage : UserControl
     // 最近一条带块的回复给出的方案 (SYSTEM 方案要和同一条回复的其它块一起打包)
     private List<(string Name, string Prompt)> _pendingPrompts = new();
     private ChatSetupBlock? _pendingSetup;
-    private (string Code, string Logic) _pendingIndicator = ("", "");
+    private (string Name, string Source) _pendingIndicator = ("", "");
     private AgentSystemSpec? _pendingSystem;
 
     public StudioPage()
@@ -289,7 +289,7 @@ public partial class StudioPage : UserControl
         }
 
         var parts = new List<string>();
-        if (_pendingIndicator.Code.Length > 0) parts.Add("指标 " + IndicatorBuilderService.SanitizeName(_pendingIndicator.Code));
+        if (_pendingIndicator.Name.Length > 0) parts.Add("指标 " + IndicatorBuilderService.SanitizeName(_pendingIndicator.Name));
         if (_pendingPrompts.Count > 0) parts.Add("提示词 " + string.Join("+", _pendingPrompts.Select(p => p.Name.Replace("AI", "AI-"))));
         if (_pendingSetup != null) parts.Add("周期/模板");
         if (parts.Count == 0 && _pendingSystem == null) return;
