@@ -303,12 +303,12 @@ namespace AITradeController.Views.ConfigPages
             if (cfg?.Ai2 != null) cfg.Ai2.ApiKey = "";     // AI-2/AI-3 密钥跟 AI-1 走, 不再有独立配置
             if (cfg?.Ai3 != null) cfg.Ai3.ApiKey = "";
             RefreshKeyMasks();                                  // 密钥框已不编辑中就重绘掩码
-            var url2 = RelayConfig.Host(url);
+            var host = RelayConfig.Host(url);
             UpdateRelayButtonLabel();
             var keyHint = keyRestored
-                ? $"AI-1 已自动换成 {url2} 的 Key (原站 Key 已记住, 切回时自动恢复)"
-                : $"请把 AI-1 换成 {url2} 的 Key (原站 Key 已记住, 切回时自动恢复)";
-            ShowStatus($"⏳ 已切换到 {url2}, {keyHint}; AI-2/AI-3 独立密钥已清空 (暂跟 AI-1)。正在拉取该站模型列表 ...", false);
+                ? $"AI-1 已自动换成 {host} 的 Key (原站 Key 已记住, 切回时自动恢复)"
+                : $"请把 AI-1 换成 {host} 的 Key (原站 Key 已记住, 切回时自动恢复)";
+            ShowStatus($"⏳ 已切换到 {host}, {keyHint}; AI-2/AI-3 独立密钥已清空 (暂跟 AI-1)。正在拉取该站模型列表 ...", false);
 
             try
             {
@@ -316,16 +316,16 @@ namespace AITradeController.Views.ConfigPages
                 if (models.Count > 0)
                 {
                     ReplaceAIModels(models);
-                    ShowStatus($"✅ {url2}: 已加载 {models.Count} 个模型。{keyHint}, 记得【保存配置】; MT5 白名单需添加 {url}", false);
+                    ShowStatus($"✅ {host}: 已加载 {models.Count} 个模型。{keyHint}, 记得【保存配置】; MT5 白名单需添加 {url}", false);
                 }
                 else
                 {
-                    ShowStatus($"⚠ {url2} 未返回模型列表, 可点【自动获取最新模型列表】重试", true);
+                    ShowStatus($"⚠ {host} 未返回模型列表, 可点【自动获取最新模型列表】重试", true);
                 }
             }
             catch (Exception ex)
             {
-                ShowStatus($"⚠ 拉取 {url2} 模型列表失败: {ex.Message}  → 点【自动获取最新模型列表】可检测网络并一键修复", true);
+                ShowStatus($"⚠ 拉取 {host} 模型列表失败: {ex.Message}  → 点【自动获取最新模型列表】可检测网络并一键修复", true);
             }
         }
 
