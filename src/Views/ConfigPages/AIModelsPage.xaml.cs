@@ -373,9 +373,9 @@ namespace AITradeController.Views.ConfigPages
                 // This replaces the failure text at once. The error message shows again in the
                 // final status when no repair is made.
                 ShowStatus($"🔍 正在检测网络 (DNS / 连通性) ...", false);
-                var (fixed1, fixMsg) = await NetworkFixService.DiagnoseAndOfferFixDetailedAsync(
+                var (isFixed, fixMsg) = await NetworkFixService.DiagnoseAndOfferFixDetailedAsync(
                     baseUrl, false, m => GetViewModel()?.ShowToast(m));
-                if (fixed1)
+                if (isFixed)
                 {
                     ShowStatus("⏳ 已修复, 重新拉取模型列表 ...", false);
                     try
