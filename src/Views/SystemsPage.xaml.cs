@@ -630,9 +630,9 @@ public partial class SystemsPage : UserControl
     {
         // bad lists the library files that could not be read. Their names are shown next to the
         // count.
-        var pruned = StrategyPackService.LoadLibrary(out var bad);
+        var items = StrategyPackService.LoadLibrary(out var bad);
         var applied = Vm?.Config?.Prompts?.AppliedSystemId ?? "";
-        var cards = pruned.Select(i => new PackCard
+        var cards = items.Select(i => new PackCard
         {
             FilePath = i.Path,
             Pack = i.Pack,
@@ -1181,8 +1181,8 @@ public partial class SystemsPage : UserControl
                 UpgradeVip_Click(sender, e);
             return;
         }
-        // The position is checked three times: here, after the confirmation (1061), and just
-        // before saving (1118). The confirmation and the await in between give the EA time to open
+        // The position is checked three times: here, after the confirmation, and just
+        // before saving. The confirmation and the await in between give the EA time to open
         // a trade.
         if (vm.Status?.Position?.HasPosition ?? false)
         {
