@@ -120,7 +120,7 @@ public class DecisionArchiveService
                     ai1_prompt = prompts.Ai1Content ?? "",
                     ai2_prompt = prompts.Ai2Content ?? "",
                     ai3_prompt = prompts.Ai3Content ?? "",
-                    // learning/P2-2：变更历史带上活动Prompt集身份
+                    // 变更历史带上活动Prompt集身份
                     prompt_set_id = prompts.LibrarySetId ?? "",
                     prompt_set_version = prompts.LibraryVersion ?? "",
                 }, _jsonOpts);
