@@ -32,7 +32,7 @@ public class DecisionArchiveService
     // ---- 开仓截图拷贝(原图) ----
     private string _lastCycleShotAbs = "";
     private string _lastCycleShotTime = "";
-    private readonly Dictionary<long, (DateTimeOffset nextAtUtc, string nextShot, DateTime createdLocal)> _pendingShotFix = new();
+    private readonly Dictionary<long, (DateTimeOffset openedAt, string usedShotTime, DateTime createdLocal)> _pendingShotFix = new();
     private string _lastAi1Sig = "";
     private string _lastAi2Sig = "";
     private string _lastAi3Sig = "";
@@ -199,11 +199,11 @@ public class DecisionArchiveService
         // The open uses the latest cycle screenshot, which may predate the decision that opened
         // the order.
         var shot = CopyShotForOrder(e.Ticket.GetValueOrDefault(), _lastCycleShotAbs);
-        if (DateTimeOffset.TryParse(e.Time, out var upserts))
+        if (DateTimeOffset.TryParse(e.Time, out var openedAt))
         {
             // Remembers the open time and the analysis time of the shot used, so a newer analysis
             // arriving shortly after the open can supply a better shot.
-            _pendingShotFix[e.Ticket.GetValueOrDefault()] = (upserts, _lastCycleShotTime, DateTime.Now);
+            _pendingShotFix[e.Ticket.GetValueOrDefault()] = (openedAt, _lastCycleShotTime, DateTime.Now);
             PrunePendingShotFix();
         }
         AppendLine(Path.Combine(_root, "orders.jsonl"), JsonSerializer.Serialize(new
@@ -248,13 +248,13 @@ public class DecisionArchiveService
         if (!DateTimeOffset.TryParse(analysisTime, out var a)) return;
         foreach (var kv in _pendingShotFix.ToList())
         {
-            var (upserts, nextShot, createdLocal) = kv.Value;
+            var (openedAt, usedShotTime, createdLocal) = kv.Value;
             // Only analyses up to 30 seconds after the open qualify. For an open at 10:00:00, an
             // analysis at 10:00:20 qualifies and one at 10:00:31 does not. A skipped entry stays
             // until pruned.
-            if (a > upserts.AddSeconds(30)) continue;
+            if (a > openedAt.AddSeconds(30)) continue;
             // The analysis must be newer than the one whose shot the open already used.
-            if (!string.IsNullOrEmpty(nextShot) && DateTimeOffset.TryParse(nextShot, out var n) && a <= n) continue;
+            if (!string.IsNullOrEmpty(usedShotTime) && DateTimeOffset.TryParse(usedShotTime, out var n) && a <= n) continue;
             var fixedShot = CopyShotForOrder(kv.Key, shotAbs);
             // Removed before the copy result is checked, so a failed copy is not tried again.
             _pendingShotFix.Remove(kv.Key);
@@ -263,7 +263,7 @@ public class DecisionArchiveService
             // line that readers must match by ticket.
             AppendLine(Path.Combine(_root, "orders.jsonl"), JsonSerializer.Serialize(new
             {
-                type = "open_shot", time = upserts.ToString("yyyy-MM-ddTHH:mm:sszzz"),
+                type = "open_shot", time = openedAt.ToString("yyyy-MM-ddTHH:mm:sszzz"),
                 ticket = kv.Key, analysisTime = analysisTime, shotPath = fixedShot,
             }, _jsonOpts));
         }
