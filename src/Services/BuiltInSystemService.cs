@@ -857,9 +857,9 @@ public sealed class BuiltInSystemService
                     // Parsed and printed with the invariant culture, so a comma-decimal locale
                     // cannot change the string. "0.######" drops trailing zeros and rounds to six
                     // places: 2.50 gives "d2.5", 2 gives "d2", 0.1234567 gives "d0.123457".
-                    result.Add("d" + (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dv) ? dv
-                                                                 : (double.TryParse(m.Groups[3].Value.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dd3) ? dd3 : 0d))
-                                       .ToString("0.######", System.Globalization.CultureInfo.InvariantCulture));
+                    result.Add("d" + (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var dv) ? dv
+                                                                 : (double.TryParse(m.Groups[3].Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var dd3) ? dd3 : 0d))
+                                       .ToString("0.######", CultureInfo.InvariantCulture));
                     break;
                 case "bool":
                     // Only "true" in any case, or "1", gives b1. Everything else, including a

@@ -428,7 +428,7 @@ public class DecisionArchiveService
             lock (_lock) EnsureOrderKeysLoaded();
             // ReadWrite sharing lets the bridge keep appending while the log is read.
             using var fs = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            using var reader = new StreamReader(fs, System.Text.Encoding.UTF8);
+            using var reader = new StreamReader(fs, Encoding.UTF8);
             string? line;
             while ((line = reader.ReadLine()) != null)
             {

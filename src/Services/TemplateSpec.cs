@@ -40,7 +40,7 @@ public class CustomIndSpec
 /// </summary>
 public class FlexibleStringDictConverter : JsonConverter<Dictionary<string, string>>
 {
-    public override Dictionary<string, string> Read(ref Utf8JsonReader reader, System.Type typeToConvert, JsonSerializerOptions options)
+    public override Dictionary<string, string> Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         // A JSON null for inputs never reaches Read, and the property stays null.
         if (reader.TokenType != JsonTokenType.StartObject)
