@@ -70,7 +70,7 @@ namespace AITradeController.Services
             AgentSystemSpec s,
             List<(string Id, string Prompt)> prompts,
             ChatSetupBlock? setup,
-            (string Code, string Logic) agentIndicator,
+            (string Name, string Source) agentIndicator,
             EAConfig current, string dataDir, string exeVersion, string eaVersion,
             string symbol, List<string> notes)
         {
@@ -147,7 +147,7 @@ namespace AITradeController.Services
             }
 
             // 4. 指标: 模板里的自定义指标逐个补齐, 认不出的只记一笔不拦截
-            string agentInd = agentIndicator.Code.Length > 0 ? IndicatorBuilderService.SanitizeName(agentIndicator.Code) : "";
+            string agentInd = agentIndicator.Name.Length > 0 ? IndicatorBuilderService.SanitizeName(agentIndicator.Name) : "";
             foreach (var ind in customNames.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var rel = "Indicators\\" + ind;
@@ -157,7 +157,7 @@ namespace AITradeController.Services
                 // local .mq5 source, then a local .ex5; the first hit wins.
                 if (ind.Equals(agentInd, StringComparison.OrdinalIgnoreCase))
                 {
-                    acc.Indicators.Add(new PackIndicator { Path = rel, Source = agentIndicator.Logic });
+                    acc.Indicators.Add(new PackIndicator { Path = rel, Source = agentIndicator.Source });
                     continue;
                 }
                 if (BuiltInSystemService.IndicatorLibrary.TryGetValue(ind, out var lib))
