@@ -177,14 +177,14 @@ namespace AITradeController.Services
             ApplySpec(cfg, s);
 
             // 6. 打包
-            var meta = new StrategyExportOptions
+            var opt = new StrategyExportOptions
             {
                 Name = string.IsNullOrWhiteSpace(s.Name) ? "AI 智能体生成的系统" : s.Name.Trim(),
                 Author = "我 · AI 智能体生成",
                 Description = ((s.Description ?? "").Trim() + " AI 智能体根据你的需求生成, 暂无实盘数据; 非投资建议, 请先在模拟账户运行验证。").Trim(),
                 Models = false, Lots = false,
             };
-            var pack = StrategyPackService.BuildPack(cfg, acc, meta, exeVersion, eaVersion, symbol, notes);
+            var pack = StrategyPackService.BuildPack(cfg, acc, opt, exeVersion, eaVersion, symbol, notes);
             // "agent-" plus the first 10 hex digits of a fresh GUID.
             pack.Meta.Id = "agent-" + Guid.NewGuid().ToString("N")[..10];
             pack.Meta.Category = NormCategory(s.Category);
