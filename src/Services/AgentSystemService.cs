@@ -202,7 +202,7 @@ namespace AITradeController.Services
             if (s.Trigger != null) c.Analysis.TriggerMode = IsClose(s.Trigger) ? 1 : 0;
             var tf = NormTf(s.TriggerTF);
             if (tf != null) c.Analysis.TriggerTF = tf;
-            // Runs after the setup block's interval at 101, so an interval in the spec wins over
+            // Runs after the setup block's interval in BuildPack, so an interval in the spec wins over
             // the setup's.
             if (s.IntervalMinutes is int iv) c.Analysis.IntervalMinutes = Math.Clamp(iv, 1, 240);
             if (s.MinConfidence is int mc) c.Analysis.MinConfidence = Math.Clamp(mc, 50, 95);
