@@ -122,11 +122,11 @@ public static class TemplateBuilderService
             // Write throws on a missing directory or indicator, so a failure partway leaves the
             // earlier templates on disk.
             string written = Write(mt5DataDir, spec);
-            string who = CleanTimeframes(spec.Timeframe ?? "");
+            string tfs = CleanTimeframes(spec.Timeframe ?? "");
             // A spec with no usable timeframe becomes the default for active timeframes no spec
             // claims. If several specs have none, the last one wins.
-            if (who.Length == 0) fallback = written;
-            else foreach (string tf in who.Split(',')) claim[tf] = written;
+            if (tfs.Length == 0) fallback = written;
+            else foreach (string tf in tfs.Split(',')) claim[tf] = written;
         }
         // This is never empty here, because every spec either set the fallback or claimed at least
         // one timeframe.
