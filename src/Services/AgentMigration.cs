@@ -102,10 +102,10 @@ public static class AgentMigration
 
             // ② 本地数据
             var dstRoot = Path.Combine(docs, AppInfoDataDir);
-            var growthMark = Path.Combine(dstRoot, Marker);
+            var dataMark = Path.Combine(dstRoot, Marker);
             // This marker is separate from the bridge marker. Once it exists, local data is never
             // copied again, whatever step ① did.
-            if (File.Exists(growthMark)) return;
+            if (File.Exists(dataMark)) return;
             // Only the Documents tree skips SkipUserData entries. The LocalApplicationData tree
             // below is copied whole.
             CopyTree(Path.Combine(docs, LegacyData), dstRoot, top: true);
@@ -113,7 +113,7 @@ public static class AgentMigration
             // CopyTree returns before creating dstRoot when the legacy folder is absent. Creating
             // it here lets the marker be written even when there was nothing to move.
             Directory.CreateDirectory(dstRoot);
-            File.WriteAllText(growthMark, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            File.WriteAllText(dataMark, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         }
         catch { /* 迁移失败不能阻断 Agent 启动 */ }
     }
