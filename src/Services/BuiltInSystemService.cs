@@ -807,10 +807,10 @@ public sealed class BuiltInSystemService
             if (line.Equals("</inputs>", StringComparison.OrdinalIgnoreCase)) { inInputs = false; continue; }
             if (inInputs)
             {
-                var e = line.IndexOf('=');
+                var eq = line.IndexOf('=');
                 // Reads "key=value" lines inside <inputs>. A repeated key keeps the last value,
                 // and a line starting with '=' is skipped.
-                if (e > 0) curOverrides[line[..e].Trim()] = line[(e + 1)..].Trim();
+                if (eq > 0) curOverrides[line[..eq].Trim()] = line[(eq + 1)..].Trim();
             }
             else
             {
@@ -851,14 +851,14 @@ public sealed class BuiltInSystemService
                     // An override that is not a whole number falls back to the source default, and
                     // then to 0. Example: override "abc" with default "14" gives "i14"; if both
                     // are unreadable the result is "i0".
-                    result.Add("i" + (long.TryParse(value, out var lv) ? lv : (long.TryParse(m.Groups[3].Value.Trim(), out var d2) ? d2 : 0)));
+                    result.Add("i" + (long.TryParse(value, out var lv) ? lv : (long.TryParse(m.Groups[3].Value.Trim(), out var lvDefault) ? lvDefault : 0)));
                     break;
                 case "double":
                     // Parsed and printed with the invariant culture, so a comma-decimal locale
                     // cannot change the string. "0.######" drops trailing zeros and rounds to six
                     // places: 2.50 gives "d2.5", 2 gives "d2", 0.1234567 gives "d0.123457".
                     result.Add("d" + (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var dv) ? dv
-                                                                 : (double.TryParse(m.Groups[3].Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var dd3) ? dd3 : 0d))
+                                                                 : (double.TryParse(m.Groups[3].Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var dvDefault) ? dvDefault : 0d))
                                        .ToString("0.######", CultureInfo.InvariantCulture));
                     break;
                 case "bool":
