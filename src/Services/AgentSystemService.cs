@@ -70,7 +70,7 @@ namespace AITradeController.Services
             AgentSystemSpec s,
             List<(string Id, string Prompt)> prompts,
             ChatSetupBlock? setup,
-            (string Code, string Logic) agentIndicator,
+            (string Name, string Source) agentIndicator,
             EAConfig current, string dataDir, string exeVersion, string eaVersion,
             string symbol, List<string> notes)
         {
@@ -147,7 +147,7 @@ namespace AITradeController.Services
             }
 
             // 4. 指标: 模板里的自定义指标逐个补齐, 认不出的只记一笔不拦截
-            string agentInd = agentIndicator.Code.Length > 0 ? IndicatorBuilderService.SanitizeName(agentIndicator.Code) : "";
+            string agentInd = agentIndicator.Name.Length > 0 ? IndicatorBuilderService.SanitizeName(agentIndicator.Name) : "";
             foreach (var ind in customNames.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var rel = "Indicators\\" + ind;
@@ -157,7 +157,7 @@ namespace AITradeController.Services
                 // local .mq5 source, then a local .ex5; the first hit wins.
                 if (ind.Equals(agentInd, StringComparison.OrdinalIgnoreCase))
                 {
-                    acc.Indicators.Add(new PackIndicator { Path = rel, Source = agentIndicator.Logic });
+                    acc.Indicators.Add(new PackIndicator { Path = rel, Source = agentIndicator.Source });
                     continue;
                 }
                 if (BuiltInSystemService.IndicatorLibrary.TryGetValue(ind, out var lib))
@@ -177,14 +177,14 @@ namespace AITradeController.Services
             ApplySpec(cfg, s);
 
             // 6. 打包
-            var meta = new StrategyExportOptions
+            var opt = new StrategyExportOptions
             {
                 Name = string.IsNullOrWhiteSpace(s.Name) ? "AI 智能体生成的系统" : s.Name.Trim(),
                 Author = "我 · AI 智能体生成",
                 Description = ((s.Description ?? "").Trim() + " AI 智能体根据你的需求生成, 暂无实盘数据; 非投资建议, 请先在模拟账户运行验证。").Trim(),
                 Models = false, Lots = false,
             };
-            var pack = StrategyPackService.BuildPack(cfg, acc, meta, exeVersion, eaVersion, symbol, notes);
+            var pack = StrategyPackService.BuildPack(cfg, acc, opt, exeVersion, eaVersion, symbol, notes);
             // "agent-" plus the first 10 hex digits of a fresh GUID.
             pack.Meta.Id = "agent-" + Guid.NewGuid().ToString("N")[..10];
             pack.Meta.Category = NormCategory(s.Category);
@@ -202,7 +202,7 @@ namespace AITradeController.Services
             if (s.Trigger != null) c.Analysis.TriggerMode = IsClose(s.Trigger) ? 1 : 0;
             var tf = NormTf(s.TriggerTF);
             if (tf != null) c.Analysis.TriggerTF = tf;
-            // Runs after the setup block's interval at 101, so an interval in the spec wins over
+            // Runs after the setup block's interval in BuildPack, so an interval in the spec wins over
             // the setup's.
             if (s.IntervalMinutes is int iv) c.Analysis.IntervalMinutes = Math.Clamp(iv, 1, 240);
             if (s.MinConfidence is int mc) c.Analysis.MinConfidence = Math.Clamp(mc, 50, 95);
