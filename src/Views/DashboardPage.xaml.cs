@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using AITradeController.ViewModels;
 using AITradeController.Views.Dialogs;
-using WpfMath = System.Windows.Media.Imaging;
 
 namespace AITradeController.Views
 {
@@ -234,7 +233,7 @@ namespace AITradeController.Views
             // Only a BitmapSource has a pixel size; any other source opens at 1000 x 640. The
             // extra 40 and 80 leave room for the margin and title bar, capped at 90% of the work
             // area. A 1920x1080 shot on a 1920x1040 work area opens at 1728x936.
-            if (src is WpfMath.BitmapSource bs)
+            if (src is BitmapSource bs)
             {
                 w = Math.Min(bs.PixelWidth + 40, maxW);
                 h = Math.Min(bs.PixelHeight + 80, maxH);
