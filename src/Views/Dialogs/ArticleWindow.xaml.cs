@@ -205,13 +205,11 @@ namespace AITradeController.Views.Dialogs
         private void Verdict_Click(object sender, RoutedEventArgs e)
         {
             if (_idea == null) return;
-            var owner = this;
-            var idea = _idea;
             // Looks for the view model on the owner first, then on the app's main window. It may
             // be null and is passed on as it is.
             var main = Owner?.DataContext as ViewModels.MainViewModel
                        ?? Application.Current?.MainWindow?.DataContext as ViewModels.MainViewModel;
-            IdeaVerdictWindow.Show(owner, idea, main);
+            IdeaVerdictWindow.Show(this, _idea, main);
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)
