@@ -111,14 +111,14 @@ namespace AITradeController.Views.Dialogs
             stack.Children.Add(bodyBlock);
 
             var actRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            var closeBtn2 = new Button
+            var gotItBtn = new Button
             {
                 Content = "知道了", Padding = new Thickness(14, 4, 14, 4), FontSize = 12,
                 Background = new SolidColorBrush(Color.FromRgb(0x2A, 0x2F, 0x40)),
                 Foreground = Brushes.White, BorderThickness = new Thickness(0), Cursor = Cursors.Hand,
             };
-            closeBtn2.Click += (_, _) => Close();
-            actRow.Children.Add(closeBtn2);
+            gotItBtn.Click += (_, _) => Close();
+            actRow.Children.Add(gotItBtn);
             stack.Children.Add(actRow);
 
             root.Child = stack;
