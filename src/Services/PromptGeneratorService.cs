@@ -41,7 +41,7 @@ public class PromptGeneratorService
         if (string.IsNullOrWhiteSpace(req.ApiKey))
             throw new InvalidOperationException("请先在 [AI 模型] 页面填入 API 密钥");
 
-        var metaPrompt = BuildMetaPromptB3(req);
+        var metaPrompt = BuildGenericMetaPrompt(req);
 
         var url = req.BaseUrl.TrimEnd('/') + "/v1/chat/completions";
         var messages = new StringBuilder();
@@ -120,7 +120,7 @@ public class PromptGeneratorService
     }
 
     /// <summary>为 AI-1 / AI-2 / AI-3 构建通用角色的 meta-prompt (截图唯一用于识别用户挂载的指标)</summary>
-    private static string BuildMetaPromptB3(GenerateRequest req)
+    private static string BuildGenericMetaPrompt(GenerateRequest req)
     {
         // Role is picked by substring. When both flags match, AI-2 wins here and in the
         // special-requirements block below. When neither matches, the prompt is built for AI-1.
@@ -209,7 +209,7 @@ public class PromptGeneratorService
 
         // ---- 风格档位约束 ----
         sb.AppendLine("# 风格档位 (必须贯穿整个提示词的决策原则)");
-        sb.AppendLine(BuildStyleModeB3(req.Style));
+        sb.AppendLine(BuildStyleMode(req.Style));
         // Asks the model to carry the style into thresholds, not just mention it.
         sb.AppendLine("请把这个风格档位的取向, 体现在 \"分析方法\" 和 \"决策原则\" 里, 尤其是置信度门槛、盈亏比要求、出手积极程度、HOLD/REJECT 倾向。");
         sb.AppendLine();
@@ -296,7 +296,7 @@ public class PromptGeneratorService
     }
 
     /// <summary>把风格档位翻译成喂给 AI 的硬指令 (保守/平衡/积极)</summary>
-    private static string BuildStyleModeB3(string style)
+    private static string BuildStyleMode(string style)
     {
         // A null style throws here. "保守" is tested first, so a style naming both conservative and
         // aggressive becomes conservative. Every other value, including the default "均衡", gets the
@@ -316,7 +316,7 @@ public class PromptGeneratorService
     /// <summary>为 AI-1 / AI-2 / AI-3 构建 meta-prompt (不同角色不同要求)</summary>
     private static string BuildMetaPrompt(GenerateRequest req)
     {
-        // Same role detection as BuildMetaPromptB3, with AI-2 checked before AI-3 and AI-1 as the
+        // Same role detection as BuildGenericMetaPrompt, with AI-2 checked before AI-3 and AI-1 as the
         // fallback.
         bool isAI2 = req.TargetAI.Contains("AI-2") || req.TargetAI.Contains("风控");
         bool isAI3 = req.TargetAI.Contains("AI-3") || req.TargetAI.Contains("监控");
