@@ -14,7 +14,7 @@ public partial class ReviewOrder : ObservableObject
     /// </summary>
     [ObservableProperty] private bool _isSelected;
 
-    // Mode-A 档案
+    // 档案
     public long Ticket { get; set; }
     public string Symbol { get; set; } = "";
     public string Direction { get; set; } = "";
@@ -34,7 +34,7 @@ public partial class ReviewOrder : ObservableObject
     public string CloseScreenshot { get; set; } = "";
     public string PromptHash { get; set; } = "";
 
-    // Mode-B 档案
+    // 档案
     public string Verdict { get; set; } = "";
     public double? PartialProfit { get; set; }
     public int PartialCount { get; set; }
