@@ -58,18 +58,18 @@ namespace AITradeController.Services
             string prompt = BuildReviewPrompt(orders, contexts, promptVersions, tfLabel, attachedOpen, attachedClose, postCloseOutcomes);
 
             // 截图宽度上限: 图少时给 1600, 图多时压到 1024, 控制请求体大小。
-            int maxTok = chosen.Count <= 6 ? 1600 : 1024;
+            int maxWidth = chosen.Count <= 6 ? 1600 : 1024;
             // 双协议: URL + payload 从模型类型派生, 再也不需要重试探测。
             bool geminiNative = model.StartsWith("gemini", System.StringComparison.OrdinalIgnoreCase) && RelayConfig.SupportsGeminiNative(baseUrl);
             progress?.Invoke($"正在压缩 {chosen.Count} 张截图并组装请求...");
             string url, body;
             if (!geminiNative)
             {
-                (url, body) = BuildOpenAIRequest(baseUrl, model, prompt, chosen, maxTok, stream: true);
+                (url, body) = BuildOpenAIRequest(baseUrl, model, prompt, chosen, maxWidth, stream: true);
             }
             else
             {
-                (url, body) = BuildGeminiRequest(baseUrl, model, prompt, chosen, maxTok, stream: true);
+                (url, body) = BuildGeminiRequest(baseUrl, model, prompt, chosen, maxWidth, stream: true);
             }
             progress?.Invoke($"已发送给 {model}, 等待首个响应 (慢模型首包可能要 1-2 分钟)...");
             var result = (await SendStreamingAsync(url, body, apiKey, geminiNative, model, progress, ct, modelSetting: "工具栏【复盘模型】", shrinkHint: "少选几笔订单"));
