@@ -72,8 +72,7 @@ namespace AITradeController.Services
                 (url, body) = BuildGeminiRequest(baseUrl, model, prompt, chosen, maxWidth, stream: true);
             }
             progress?.Invoke($"已发送给 {model}, 等待首个响应 (慢模型首包可能要 1-2 分钟)...");
-            var result = (await SendStreamingAsync(url, body, apiKey, geminiNative, model, progress, ct, modelSetting: "工具栏【复盘模型】", shrinkHint: "少选几笔订单"));
-            string content = result.text;
+            string content = (await SendStreamingAsync(url, body, apiKey, geminiNative, model, progress, ct, modelSetting: "工具栏【复盘模型】", shrinkHint: "少选几笔订单")).text;
             // Whitespace-only output is treated the same as no output.
             if (string.IsNullOrWhiteSpace(content)) throw new System.Exception("AI 返回了空内容, 请重试或换一个模型");
             return content;
