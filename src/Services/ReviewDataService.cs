@@ -182,8 +182,8 @@ public class ReviewDataService
                 ctx.Ai1Decision      = GetStr(e, "decision");
                 ctx.Ai1MarketState   = GetStr(e, "marketState");
                 ctx.Ai1Confidence    = (int)(GetDouble(e, "confidence") ?? 0);
-                ctx.Spread           = GetDouble(e, "spread") is { } sp ? (int?)(int)sp : null;
-                ctx.AtrPoints        = GetDouble(e, "atrPoints") is { } at ? (int?)(int)at : null;
+                ctx.Spread           = GetDouble(e, "spread") is { } sp ? (int)sp : null;
+                ctx.AtrPoints        = GetDouble(e, "atrPoints") is { } at ? (int)at : null;
                 ctx.Ai1Time          = pick.timeText;
                 ctx.CycleScreenshot  = GetStr(e, "screenshot");
 
