@@ -138,14 +138,14 @@ public class ReviewDataService
     {
         var ctx = new ReviewOrderContext();
         // An order without a parseable open time gets an empty context.
-        if (!System.DateTimeOffset.TryParse(order.OpenTime, out var opened)) return ctx;
+        if (!DateTimeOffset.TryParse(order.OpenTime, out var opened)) return ctx;
         // 开仓前 45 分钟内最近一轮 AI-1 分析
         var earliest = opened.AddMinutes(-45);
         var strictLatest = opened.AddSeconds(30);       // 通常的一轮: 分析时间 ≤ 开仓时间 (允许 30 秒时钟误差)
         var latest = opened.AddMinutes(2);              // 放宽窗口: 开仓时间可能略早于分析时间
         // 先选严格窗口内最近的一轮 AI-1; 没有则取放宽窗口内最早的一轮。
-        var ai1Rows = new List<(System.DateTimeOffset time, string timeText, System.Text.Json.JsonElement e)>();
-        var ai2Rows = new List<(System.DateTimeOffset time, string ai1Time, System.Text.Json.JsonElement e)>();
+        var ai1Rows = new List<(DateTimeOffset time, string timeText, JsonElement e)>();
+        var ai2Rows = new List<(DateTimeOffset time, string ai1Time, JsonElement e)>();
         // 候选行的 JsonDocument 需要保留到读取结束, 否则 JsonElement 会访问已释放的内存。
         var docs = new List<JsonDocument>();
         try
@@ -161,7 +161,7 @@ public class ReviewDataService
                     if (type != "ai1_analysis" && type != "ai2_review") { doc.Dispose(); continue; }
                     // Only rows within [open − 45 min, open + 2 min] are kept; a row whose time
                     // does not parse is dropped.
-                    if (!System.DateTimeOffset.TryParse(ts, out var tsD) || tsD > latest || tsD < earliest) { doc.Dispose(); continue; }
+                    if (!DateTimeOffset.TryParse(ts, out var tsD) || tsD > latest || tsD < earliest) { doc.Dispose(); continue; }
                     docs.Add(doc);
                     if (type == "ai1_analysis") ai1Rows.Add((tsD, ts, e));
                     else ai2Rows.Add((tsD, GetStr(e, "ai1Time"), e));
@@ -240,7 +240,7 @@ public class ReviewDataService
         try
         {
             // Open orders, an empty bridge folder or an unparsable close time give "".
-            if (!o.IsClosed || string.IsNullOrEmpty(bridgeDir) || !System.DateTimeOffset.TryParse(o.CloseTime, out var closeTime))
+            if (!o.IsClosed || string.IsNullOrEmpty(bridgeDir) || !DateTimeOffset.TryParse(o.CloseTime, out var closeTime))
                 return "";
             // Timeframes are tried finest first. The first file whose bars start at or before the
             // close is used, and if it has fewer than 3 bars after the close the method returns ""
@@ -261,7 +261,7 @@ public class ReviewDataService
                 // 没有 serverTime → 时差当 0。
                 long closeServer = closeTime.ToUnixTimeSeconds();
                 if (root.TryGetProperty("serverTime", out var stEl) && stEl.TryGetInt64(out var barsServerNow) && barsServerNow > 0)
-                    closeServer -= new System.DateTimeOffset(File.GetLastWriteTime(file)).ToUnixTimeSeconds() - barsServerNow;
+                    closeServer -= new DateTimeOffset(File.GetLastWriteTime(file)).ToUnixTimeSeconds() - barsServerNow;
                 // Falls back to 2 decimals. Any exception while reading a file ends the whole
                 // method with "" through the outer catch.
                 var digits = root.TryGetProperty("digits", out var dEl) ? dEl.GetInt32() : 2;
@@ -717,7 +717,7 @@ public class ReviewDataService
         // The iterator opens the file on first enumeration and closes it when enumeration ends or
         // the loop exits early. ReadWrite sharing lets the EA keep appending meanwhile.
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        using var sr = new StreamReader(fs, System.Text.Encoding.UTF8);
+        using var sr = new StreamReader(fs, Encoding.UTF8);
         string? line;
         while ((line = sr.ReadLine()) != null)
         {
