@@ -19,7 +19,7 @@ namespace AITradeController.Services;
 public static class NetDiag
 {
     /// <summary>剥掉最里层异常的描述 (链上任一层是 AuthenticationException / SocketException / TaskCanceled 都算, 取最具体的判据)。</summary>
-    public static string Explain(System.Exception ex)
+    public static string Explain(Exception ex)
     {
         string? baseUrl = null;
         // Reading MainWindow off the UI thread throws. Such calls, or a window with another
@@ -28,13 +28,13 @@ public static class NetDiag
         return Explain(ex, baseUrl);
     }
 
-    public static string Explain(System.Exception ex, string? baseUrl)
+    public static string Explain(Exception ex, string? baseUrl)
     {
         string host = "";
         try { if (!string.IsNullOrWhiteSpace(baseUrl)) host = new Uri(baseUrl)!.Host; } catch { }
 
         // 取链上最里层异常作为判据
-        System.Exception root = ex;
+        Exception root = ex;
         while (root.InnerException != null) root = root.InnerException;
 
         // WinHTTP 证书错误 (0x80072F8F) 经 .NET 包装后 AuthenticationException 可能在外层而非最里层
