@@ -114,13 +114,13 @@ public class ModelListService
                 double groupRatioVal = perGroup.TryGetProperty("GroupRatio", out var gRatio) ? GetDouble(gRatio) : 1.0;
                 if (perGroup.TryGetProperty("ModelPrice", out var mp) && mp.ValueKind == JsonValueKind.Object)
                 {
-                    foreach (var config in mp.EnumerateObject())
+                    foreach (var modelProp in mp.EnumerateObject())
                     {
-                        var modelName = config.Name;
+                        var modelName = modelProp.Name;
                         // A non-numeric priceType makes GetInt32 throw, which aborts the whole
                         // fetch rather than skipping the model.
-                        int priceType = config.Value.TryGetProperty("priceType", out var pt) ? pt.GetInt32() : 0;
-                        double price = config.Value.TryGetProperty("price", out var pr) ? GetDouble(pr) : 0;
+                        int priceType = modelProp.Value.TryGetProperty("priceType", out var pt) ? pt.GetInt32() : 0;
+                        double price = modelProp.Value.TryGetProperty("price", out var pr) ? GetDouble(pr) : 0;
                         double actual = price * groupRatioVal;
                         // The cheapest group wins, and on a tie the first group seen stays.
                         // Example: price 2 in a group with ratio 1.5 gives 3, and with ratio 0.8
@@ -154,7 +154,7 @@ public class ModelListService
         // 合并 model_info 与 model_group, 候选取并集, 再按 IsLLMTextModel 过滤
         var allNames = new HashSet<string>(info.Keys, StringComparer.OrdinalIgnoreCase);
         // Models found only in model_group have no tags, so they survive only by a name prefix.
-        foreach (var kv in best.Keys) allNames.Add(kv);
+        foreach (var modelName in best.Keys) allNames.Add(modelName);
         var items = new List<EnumOption>();
         foreach (var modelName in allNames)
         {
