@@ -117,9 +117,9 @@ namespace AITradeController.Services
             if (Current.Messages.Count == 0) Current.ReportContext = report ?? "";
         }
 
-        public List<(string file, string summary)> ListSessions()
+        public List<(string id, string summary)> ListSessions()
         {
-            var list = new List<(string file, string summary)>();
+            var list = new List<(string id, string summary)>();
             try
             {
                 // Ordinal descending order on names built from the timestamp Id lists the newest
