@@ -61,7 +61,7 @@ namespace AITradeController.Services
 
         /// <summary>
         /// 把智能体的系统方案渲染成一个 StrategyPack (没有安装包字节), 交给
-        /// StrategyPackService.ZipBytes 去出安装包。
+        /// StrategyPackService.SaveToLibrary 存进「我的策略」。
         ///
         /// 做法: 拿当前配置快照当底板, 再把智能体这次的参数盖上去, 再把这次用到的
         /// 指标和模板补齐。
