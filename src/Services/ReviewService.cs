@@ -34,7 +34,7 @@ public partial class ReviewOrder : ObservableObject
     public string CloseScreenshot { get; set; } = "";
     public string PromptHash { get; set; } = "";
 
-    // 档案
+    // 审核结论与部分平仓
     public string Verdict { get; set; } = "";
     public double? PartialProfit { get; set; }
     public int PartialCount { get; set; }
