@@ -45,17 +45,17 @@ namespace AITradeController.ViewModels
                     string? skip = null;
                     // The 1e-9 tolerance absorbs float error in the summed close lots. For
                     // example, closes of 0.1 + 0.2 still count as covering an open of 0.3.
-                    if (closedLots.TryGetValue(key, out var closed) && closed >= ev.Lots - 1e-9) skip = CW("老师已经平掉了", "AI 已经平掉了");
-                    else if (!t.CopyAllowed) skip = CW("教学盘的跟单已关闭", "教学盘的策略已关闭");
-                    else if (_copy.Paused) skip = CW("你暂停了跟单", "你暂停了策略");
-                    else if (_copy.PausedDate == today) skip = CW("今天跟单亏损已到上限", "今天策略亏损已到上限");
+                    if (closedLots.TryGetValue(key, out var closed) && closed >= ev.Lots - 1e-9) skip = Wording("老师已经平掉了", "AI 已经平掉了");
+                    else if (!t.CopyAllowed) skip = Wording("教学盘的跟单已关闭", "教学盘的策略已关闭");
+                    else if (_copy.Paused) skip = Wording("你暂停了跟单", "你暂停了策略");
+                    else if (_copy.PausedDate == today) skip = Wording("今天跟单亏损已到上限", "今天策略亏损已到上限");
                     else if (ev.AgeSec > _copy.MaxAgeSec) skip = $"动作已过去 {ev.AgeSec} 秒 (上限 {_copy.MaxAgeSec} 秒), 不追";
                     else if (!Bridge.IsConnected) skip = "EA 离线";
                     else if (ServerAuthHardDenied) skip = "授权未通过";
                     else if (_copy.Follows.Values.Count(f => f.Status == "open" || f.Status == "pending" || f.Status == "closing") >= _copy.MaxOpen) skip = $"同时持仓已到 {_copy.MaxOpen} 张";
                     if (skip != null)
                     {
-                        if (!silent) Toast(CW("没跟 ", "未开 ") + DirSym(ev.Direction, ev.Symbol) + ": " + skip, "#FFC107");
+                        if (!silent) Toast(Wording("没跟 ", "未开 ") + DirSym(ev.Direction, ev.Symbol) + ": " + skip, "#FFC107");
                         continue;
                     }
                     var fixedLot = CopyStrat;
@@ -107,7 +107,7 @@ namespace AITradeController.ViewModels
         private async Task SendCopy(string type, Dictionary<string, object?> payload)
         {
             try { await _bridge.SendCommandAsync(type, payload); }
-            catch (Exception ex) { Toast(CW("跟单指令没发出去: ", "策略指令没发出去: ") + ex.Message, "#FF7A7A"); }
+            catch (Exception ex) { Toast(Wording("跟单指令没发出去: ", "策略指令没发出去: ") + ex.Message, "#FF7A7A"); }
         }
 
         // 回执的账号 ≠ 当前面板账号 → 丢弃 (切账号迟到的回执不能写进新账号的跟单仓).
@@ -134,12 +134,12 @@ namespace AITradeController.ViewModels
                 if (e.Ok == true)
                 {
                     f.Status = "open"; f.Ticket = e.Ticket ?? f.Ticket; f.LocalSymbol = sym; f.Lots = e.Lots ?? f.Lots; f.Price = e.Price ?? f.Price; f.Sl = e.StopLoss ?? f.Sl; f.Tp = e.TakeProfit ?? f.Tp; f.Note = e.Note ?? "";
-                    Toast(CW("已跟 ", "已开 ") + (CopyStrat ? sym : Dir(f.Direction) + " " + sym + " " + f.Lots.ToString("0.00") + " 手 @ " + f.Price) + (string.IsNullOrEmpty(f.Note) ? "" : "\n" + CopyWords(f.Note)), "#19C2FF");   // 策略单只报品种
+                    Toast(Wording("已跟 ", "已开 ") + (CopyStrat ? sym : Dir(f.Direction) + " " + sym + " " + f.Lots.ToString("0.00") + " 手 @ " + f.Price) + (string.IsNullOrEmpty(f.Note) ? "" : "\n" + CopyWords(f.Note)), "#19C2FF");   // 策略单只报品种
                 }
                 else
                 {
                     f.Status = "failed"; f.Note = e.Error ?? "";
-                    Toast(CW("没跟上 ", "未开 ") + DirSym(f.Direction, sym) + ": " + CopyWords(e.Error), "#FF7A7A");
+                    Toast(Wording("没跟上 ", "未开 ") + DirSym(f.Direction, sym) + ": " + CopyWords(e.Error), "#FF7A7A");
                 }
             }
             else if (e.Action == "close")
@@ -167,7 +167,7 @@ namespace AITradeController.ViewModels
                     // example, a cap of 100 trips at −100 or below. The PausedDate check means the
                     // warning is shown only once per day.
                     if (_copy.DailyMaxLoss > 0 && _copy.DailyLoss <= -_copy.DailyMaxLoss && _copy.PausedDate != today)
-                    { _copy.PausedDate = today; capWarn = CW($"\n今天跟单已亏 {_copy.DailyLoss:0.00}, 到了你设的上限, 今天不再跟新单", $"\n今天策略已亏 {_copy.DailyLoss:0.00}, 到了你设的上限, 今天不再开新单"); }
+                    { _copy.PausedDate = today; capWarn = Wording($"\n今天跟单已亏 {_copy.DailyLoss:0.00}, 到了你设的上限, 今天不再跟新单", $"\n今天策略已亏 {_copy.DailyLoss:0.00}, 到了你设的上限, 今天不再开新单"); }
                     // 策略单平仓只报品种
                     if (partial) Toast((CopyStrat ? "已部分平 " + sym : "已部分平 " + sym + " " + (e.Lots ?? 0).ToString("0.00") + " 手 (还剩 " + f.Lots.ToString("0.00") + " 手), 这部分盈亏 " + (prof >= 0 ? "+" : "") + prof.ToString("0.00")) + capWarn, prof >= 0 ? "#8BC34A" : "#FF7A7A");
                     else Toast((CopyStrat ? "已平 " + sym : "已平 " + sym + " " + f.Lots.ToString("0.00") + " 手, 盈亏 " + (f.Profit >= 0 ? "+" : "") + f.Profit.ToString("0.00")) + (string.IsNullOrEmpty(f.Note) ? "" : " · " + CopyWords(f.Note)) + capWarn, f.Profit >= 0 ? "#8BC34A" : "#FF7A7A");
@@ -182,7 +182,7 @@ namespace AITradeController.ViewModels
                     else if (why.Contains("指令过期") && f.Status == "closing" && f.CloseRetry < 2 && Bridge.IsConnected)  // 平仓指令过期: 在线就重发
                     { f.CloseRetry++; f.ClosingAt = now; _ = SendCopy("copy_close", new() { ["ref"] = r, ["ticket"] = f.Ticket, ["lots"] = f.ClosingLots }); }  // lots 也带上 (部分平仓)
                     else
-                    { f.Status = "open"; f.ClosingAt = ""; Toast("平仓没成功 " + sym + ": " + CopyWords(e.Error) + "\n" + CW("请到 MT5 确认这张跟单仓", "请到 MT5 确认这张策略单"), "#FF7A7A"); }
+                    { f.Status = "open"; f.ClosingAt = ""; Toast("平仓没成功 " + sym + ": " + CopyWords(e.Error) + "\n" + Wording("请到 MT5 确认这张跟单仓", "请到 MT5 确认这张策略单"), "#FF7A7A"); }
                 }
             }
             else if (e.Action == "modify" && e.Ok == true)
@@ -256,7 +256,7 @@ namespace AITradeController.ViewModels
                     if (!online || ago < 120) continue;                       // EA 离线或刚发出 → 不动
                     if (hit == null) { f.Status = "closed"; f.ClosedAt = nowS; f.ClosingAt = ""; f.Note = "在 MT5 里已平, 盈亏见 MT5"; changed = true; }
                     else if (f.ClosingLots > 0 && hit.Lots > 0 && hit.Lots < f.Lots - 1e-9) { f.Status = "open"; f.Lots = hit.Lots; f.ClosingAt = ""; f.CloseRetry = 0; changed = true; }   // EA 已平一部分: 如实复位
-                    else if (ago > 1900) { if (f.CloseRetry < 2) { f.CloseRetry++; f.ClosingAt = nowS; _ = SendCopy("copy_close", new() { ["ref"] = kv.Key, ["ticket"] = f.Ticket, ["lots"] = f.ClosingLots }); } else { f.Status = "open"; f.ClosingAt = ""; Toast("平仓指令一直没有被执行: " + Dir(f.Direction) + " " + (string.IsNullOrEmpty(f.LocalSymbol) ? f.Symbol : f.LocalSymbol) + "\n" + CW("老师已经平了, 请到 MT5 手动平掉这张跟单仓", "AI 已经平了, 请到 MT5 手动平掉这张策略单"), "#FF7A7A"); } changed = true; }  // 一直平不掉 → 复位 + 让用户手动
+                    else if (ago > 1900) { if (f.CloseRetry < 2) { f.CloseRetry++; f.ClosingAt = nowS; _ = SendCopy("copy_close", new() { ["ref"] = kv.Key, ["ticket"] = f.Ticket, ["lots"] = f.ClosingLots }); } else { f.Status = "open"; f.ClosingAt = ""; Toast("平仓指令一直没有被执行: " + Dir(f.Direction) + " " + (string.IsNullOrEmpty(f.LocalSymbol) ? f.Symbol : f.LocalSymbol) + "\n" + Wording("老师已经平了, 请到 MT5 手动平掉这张跟单仓", "AI 已经平了, 请到 MT5 手动平掉这张策略单"), "#FF7A7A"); } changed = true; }  // 一直平不掉 → 复位 + 让用户手动
                 }
                 else if (hit != null)        // 持仓在 MT5 清单里对得上 → miss 重置
                     f.MissSince = null;
@@ -283,18 +283,18 @@ namespace AITradeController.ViewModels
             // Symbols are trimmed, uppercased and deduplicated, and entries shorter than 2
             // characters are dropped. An empty result turns copying off instead.
             var list = symbols.Select(s => s.Trim().ToUpperInvariant()).Where(s => s.Length >= 2).Distinct().ToList();
-            if (list.Count == 0) { await CopyOffAsync(CW("已关闭跟单", "已关闭策略")); return; }
-            if (teacher == null || !teacher.CopyAllowed) { ShowToast(CW("这个教学盘没有开通跟单", "这个教学盘没有开通策略")); return; }
+            if (list.Count == 0) { await CopyOffAsync(Wording("已关闭跟单", "已关闭策略")); return; }
+            if (teacher == null || !teacher.CopyAllowed) { ShowToast(Wording("这个教学盘没有开通跟单", "这个教学盘没有开通策略")); return; }
             var agree = false;
             // Consent is asked again whenever the teacher's terms version differs from the one
             // stored.
             if (!_copy.Consented || _copy.TermsVersion != teacher.CopyTerms)
             {
-                if (!CopyConsentWindow.Ask(Application.Current?.MainWindow, teacher.Title, list, teacher.CopyNote, CopyStrat)) { ShowToast(CW("没有开启跟单", "没有开启策略")); return; }
+                if (!CopyConsentWindow.Ask(Application.Current?.MainWindow, teacher.Title, list, teacher.CopyNote, CopyStrat)) { ShowToast(Wording("没有开启跟单", "没有开启策略")); return; }
                 agree = true;
             }
             var r = await LicenseCheckService.CopySetAsync(account, string.Join(",", list), agree);
-            if (!r.Ok) { ShowToast(CW("跟单没开成: ", "策略没开成: ") + CopyWords(r.Error)); return; }
+            if (!r.Ok) { ShowToast(Wording("跟单没开成: ", "策略没开成: ") + CopyWords(r.Error)); return; }
             // The list echoed by the server replaces the local list, so symbols the server rejects
             // disappear.
             _copy.Symbols = r.Symbols.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
@@ -318,7 +318,7 @@ namespace AITradeController.ViewModels
                 CopySave(); RefreshCopyUi();
                 try { await LicenseCheckService.CopySetAsync(_copyAccount, "", false); } catch { }
                 var open = _copy.Follows.Values.Count(f => f.Status == "open" || f.Status == "pending" || f.Status == "closing");
-                ShowToast(why + (open > 0 ? CW($"。还有 {open} 张跟单仓没平, 不会自动平, 请自己处理", $"。还有 {open} 张策略单没平, 不会自动平, 请自己处理") : ""));
+                ShowToast(why + (open > 0 ? Wording($"。还有 {open} 张跟单仓没平, 不会自动平, 请自己处理", $"。还有 {open} 张策略单没平, 不会自动平, 请自己处理") : ""));
             }
         }
 
@@ -327,14 +327,14 @@ namespace AITradeController.ViewModels
         {
             if (_copyAccount <= 0 || !_copy.Enabled) return;
             _copy.Paused = !_copy.Paused; CopySave(); RefreshCopyUi();
-            ShowToast(_copy.Paused ? CW("跟单已暂停 (不开新单; 已有的仓照常跟平仓 / 改止损)", "策略已暂停 (不开新单; 已有的仓照常同步平仓 / 改止损)") : CW("跟单已继续", "策略已继续"));
+            ShowToast(_copy.Paused ? Wording("跟单已暂停 (不开新单; 已有的仓照常跟平仓 / 改止损)", "策略已暂停 (不开新单; 已有的仓照常同步平仓 / 改止损)") : Wording("跟单已继续", "策略已继续"));
         }
 
         // 跟单设置窗, 保存后刷新面板.
         private void OpenCopySettings()
         {
             if (_copyAccount <= 0) return;
-            if (CopySettingsWindow.Edit(Application.Current?.MainWindow, _copy)) { CopySave(); RefreshCopyUi(); ShowToast(CW("跟单设置已保存", "策略设置已保存")); }
+            if (CopySettingsWindow.Edit(Application.Current?.MainWindow, _copy)) { CopySave(); RefreshCopyUi(); ShowToast(Wording("跟单设置已保存", "策略设置已保存")); }
         }
 
         private static string Dir(string d) => d == "buy" ? "Buy" : d == "sell" ? "Sell" : d;
@@ -343,7 +343,7 @@ namespace AITradeController.ViewModels
         {
             // Toast errors are swallowed so a display failure never interrupts result or status
             // handling.
-            try { TeacherToastWindow.Show(CW("🔁 跟单 · ", "🔁 策略 · ") + _copyTeacherTitle, body, TeacherLiveUrl, accent); } catch { }
+            try { TeacherToastWindow.Show(Wording("🔁 跟单 · ", "🔁 策略 · ") + _copyTeacherTitle, body, TeacherLiveUrl, accent); } catch { }
         }
 
         public BridgeService Bridge => _bridge;

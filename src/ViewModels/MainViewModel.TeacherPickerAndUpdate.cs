@@ -99,7 +99,7 @@ public partial class MainViewModel : ObservableObject
                       : c.Action == "none" ? "已关闭 AI 教学动态" : "已回到代理的默认教学盘");
             // 换了教学盘就关掉原来的跟单 —— 不让跟单品种悄悄指向别人的盘
             if (_copy.Enabled && (r.Teacher == null || r.Teacher.Id != (cur?.Id ?? 0)))
-                await CopyOffAsync(CW("换了教学盘, 跟单已关闭; 要跟新教学盘请重新勾品种",
+                await CopyOffAsync(Wording("换了教学盘, 跟单已关闭; 要跟新教学盘请重新勾品种",
                                       "换了教学盘, 策略已关闭; 要用新教学盘请重新勾品种"));
             RestartTeacherFeed();
         }
@@ -109,7 +109,7 @@ public partial class MainViewModel : ObservableObject
             // instead of being applied to the new one.
             if (teacherChanged)
             {
-                ShowToast(CW("教学盘已更换, 这次勾的跟单品种没有生效; 请再打开「选 AI 教学」给新教学盘勾品种",
+                ShowToast(Wording("教学盘已更换, 这次勾的跟单品种没有生效; 请再打开「选 AI 教学」给新教学盘勾品种",
                              "教学盘已更换, 这次勾的品种没有生效; 请再打开「选 AI 教学」给新教学盘勾品种"));
                 return;
             }

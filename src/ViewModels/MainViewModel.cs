@@ -178,9 +178,9 @@ public partial class MainViewModel : ObservableObject
     public bool CopyVisible => TeacherIsStudentView && (_copyAllowedNow || _copy.Enabled);
     public bool CopyEnabled => _copy.Enabled;
     public bool CopyPaused => _copy.Paused;
-    public string CopyPauseLabel => _copy.Paused ? CW("继续跟单", "继续策略") : CW("暂停跟单", "暂停策略");
+    public string CopyPauseLabel => _copy.Paused ? Wording("继续跟单", "继续策略") : Wording("暂停跟单", "暂停策略");
     private bool CopyStrat => _copy.Wording == "strategy";
-    private string CW(string copy, string strategy) => CopyStrat ? strategy : copy;
+    private string Wording(string copy, string strategy) => CopyStrat ? strategy : copy;
     /// <summary>教学/跟单措辞 ("教学盘"/"跟单"/"老师"/"不能跟单") 按代理换成策略措辞 (复制功能不用那些字)。</summary>
     private string CopyWords(string? s)
     {
@@ -210,10 +210,10 @@ public partial class MainViewModel : ObservableObject
         {
             if (!_copy.Enabled)
             {
-                if (!_copyAllowedNow) return CW("这个教学盘没有开通跟单。", "这个教学盘没有开通策略。");
-                return CW("未开启。到右上角「选 AI 教学」勾选要跟的品种, 同意风险提示后开始。", "未开启。到右上角「选 AI 教学」勾选品种, 同意风险提示后开始。");
+                if (!_copyAllowedNow) return Wording("这个教学盘没有开通跟单。", "这个教学盘没有开通策略。");
+                return Wording("未开启。到右上角「选 AI 教学」勾选要跟的品种, 同意风险提示后开始。", "未开启。到右上角「选 AI 教学」勾选品种, 同意风险提示后开始。");
             }
-            if (!_copyAllowedNow) return CW("教学盘的跟单已被关闭 (代理或平台), 已停止跟单。", "教学盘的策略已被关闭 (代理或平台), 已停止。");
+            if (!_copyAllowedNow) return Wording("教学盘的跟单已被关闭 (代理或平台), 已停止跟单。", "教学盘的策略已被关闭 (代理或平台), 已停止。");
             var s = CopyStrat ? "策略: " + string.Join(", ", _copy.Symbols)
                 : "跟单中: " + string.Join(", ", _copy.Symbols) + $" · 手数 老师×{_copy.LotMultiple:0.##}"
                 + (_copy.MaxLots > 0 ? $", 单笔 ≤ {_copy.MaxLots:0.##} 手" : "") + $" · 同时 ≤ {_copy.MaxOpen} 张";
@@ -234,36 +234,36 @@ public partial class MainViewModel : ObservableObject
             var open = follows.Count(f => f.Status == "open" || f.Status == "pending" || f.Status == "closing");
             // A loss recorded on an earlier day shows as 0.
             var loss = _copy.DailyDate == today ? _copy.DailyLoss : 0;
-            return CW($"今天跟了 {done} 笔", $"今天开了 {done} 笔")   // 策略档案没有"跟单"这个词
+            return Wording($"今天跟了 {done} 笔", $"今天开了 {done} 笔")   // 策略档案没有"跟单"这个词
                  + $" · 持仓中 {open} 张 · 今日已平盈亏 {(loss >= 0 ? "+" : "")}{loss:0.00}"
                  + (_copy.DailyMaxLoss > 0 ? $" (上限 -{_copy.DailyMaxLoss:0.##})" : "");
         }
     }
     // 教学/跟单声明文案: 已订阅(或跟单已开)用跟单口吻; 没订阅用教学口吻 — 不能强制人家跟单
     public string TeacherDeclHeader => _copyAllowedNow || _copy.Enabled
-        ? CW("跟单声明: 跟单是你自己开启的, 延迟、滑点、盈亏自负; 不构成投资建议 (点开看全文)",
+        ? Wording("跟单声明: 跟单是你自己开启的, 延迟、滑点、盈亏自负; 不构成投资建议 (点开看全文)",
               "声明: 策略是您自己开启的, 延迟、滑点、盈亏自负, 不构成投资建议 (点开看全文)")
         : (DeclPlain
             ? "声明: 仅供学习交流, 不构成投资建议 (点开看全文)"
             : "教学声明: 仅供学习交流, 不构成投资建议; 本软件不提供任何跟单功能 (点开看全文)");
     private bool DeclPlain => !TeacherHasTeacher ? TeacherAgentStrat : TeacherStrat;   // 当前是哪种教学盘
     public string TeacherDeclText => _copyAllowedNow || _copy.Enabled
-        ? CW("这里展示的是代理 AI 教学盘的运行记录, 仅供学习交流, 不构成任何投资建议, 过去的盈利不代表将来。你勾选品种并同意风险提示后, 本软件才会按教学盘的开仓 / 平仓 / 改止损在你的账户上执行, 这是你自己的决定, 随时可以关; 执行有延迟 (通常几秒, 你的 EA 调 AI 时可能更久)、滑点、品种差异, 成交价和盈亏与教学盘不会一致。盈亏自负。",
+        ? Wording("这里展示的是代理 AI 教学盘的运行记录, 仅供学习交流, 不构成任何投资建议, 过去的盈利不代表将来。你勾选品种并同意风险提示后, 本软件才会按教学盘的开仓 / 平仓 / 改止损在你的账户上执行, 这是你自己的决定, 随时可以关; 执行有延迟 (通常几秒, 你的 EA 调 AI 时可能更久)、滑点、品种差异, 成交价和盈亏与教学盘不会一致。盈亏自负。",
                "这里展示的是 AI 教学的运行记录, 仅供学习交流, 不构成任何投资建议, 过去的盈利不代表将来。您选择并同意风险提示后, 本软件才会按 AI 教学开仓、平仓、止损。这是您自己的决定, 随时可以关闭。执行延迟、滑点、品种差异、成交价和盈亏与 AI 教学会有差异, 盈亏自负。")
         : (DeclPlain
             ? "这里展示的是 AI 教学的运行记录, 仅供学习交流, 不构成任何投资建议, 过去的盈利不代表将来。没有开启策略时, 本软件不会根据 AI 教学的动作在您的账户上下单、平仓或改止损。您的交易由您自己独立判断, 盈亏自负。"
             : "这里展示的是代理 AI 教学盘的运行记录, 仅供学习交流, 不构成任何投资建议, 过去的盈利不代表将来。本软件不提供任何跟单功能, 不会根据教学盘的动作在你的账户上下单、平仓或改止损。你的交易由你自己独立判断, 盈亏自负。");
     public IRelayCommand OpenCopySettingsCommand => _openCopySettings ??= new RelayCommand(OpenCopySettings);
     public IRelayCommand ToggleCopyPauseCommand => _toggleCopyPause ??= new RelayCommand(ToggleCopyPause);      // ▶/⏸ 也是开关 — 关就是暂停
-    public IRelayCommand CopyOffCommand => _copyOff ??= new RelayCommand(() => CopyOffAsync(CW("你关闭了跟单", "你关闭了策略")));              // 关就是彻底关了
+    public IRelayCommand CopyOffCommand => _copyOff ??= new RelayCommand(() => CopyOffAsync(Wording("你关闭了跟单", "你关闭了策略")));              // 关就是彻底关了
     public bool CopyTodayVisible => _copy.Enabled && !CopyStrat;
     public bool CopyListVisible => !CopyStrat;                              // 跟单明细列表 (策略不逐笔记)
-    public string CopySettingsTip => CW("手数倍数 / 单笔上限 / 同时上限 / 每日最多亏 / 止损止盈 / 品种对应",
+    public string CopySettingsTip => Wording("手数倍数 / 单笔上限 / 同时上限 / 每日最多亏 / 止损止盈 / 品种对应",
                                         "手数 / 同时上限 / 每日最多亏 / 止损止盈 / 品种对应");
-    public string CopyTitle => CW("🔁 我的跟单", "🔁 我的策略");
-    public string CopySettingsLabel => CW("跟单设置", "策略设置");
-    public string CopyOffLabel => CW("关闭跟单", "关闭策略");
-    public string CopyPauseTip => CW("暂停 = 不开新单, 已有的仓照常跟平仓 / 改止损",
+    public string CopyTitle => Wording("🔁 我的跟单", "🔁 我的策略");
+    public string CopySettingsLabel => Wording("跟单设置", "策略设置");
+    public string CopyOffLabel => Wording("关闭跟单", "关闭策略");
+    public string CopyPauseTip => Wording("暂停 = 不开新单, 已有的仓照常跟平仓 / 改止损",
                                      "暂停 = 不开新单, 已有的仓照常同步平仓 / 改止损");
     private static string CopyStorePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTra", "copy.json");
@@ -324,7 +324,7 @@ public partial class MainViewModel : ObservableObject
                 "pending" => ("下单中", "#FFC107"),
                 "closing" => ("平仓中", "#FFC107"),
                 "closed" => ("已平", f.Profit >= 0 ? "#8BC34A" : "#FF7A7A"),
-                "failed" => (CW("没跟上", "未开"), "#FF7A7A"),
+                "failed" => (Wording("没跟上", "未开"), "#FF7A7A"),
                 _ => (f.Status, "#3A404C")
             };
             // For a timestamp laid out as yyyy-MM-dd HH:mm…, this keeps "MM-dd HH:mm". Shorter
@@ -372,7 +372,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     try { await LicenseCheckService.CopySetAsync(account, "", false); } catch { }
                 });
-                Toast(CW("教学盘换了 (代理调整或原教学盘停用), 跟单已关闭。原来跟的仓不会自动平, 请自己处理; 要跟新教学盘请重新勾品种。",
+                Toast(Wording("教学盘换了 (代理调整或原教学盘停用), 跟单已关闭。原来跟的仓不会自动平, 请自己处理; 要跟新教学盘请重新勾品种。",
                          "教学盘换了 (代理调整或原教学盘停用), 策略已关闭。原来开的仓不会自动平, 请自己处理; 要用新教学盘请重新勾品种。"), "#FFC107");
             }
         }
@@ -381,7 +381,7 @@ public partial class MainViewModel : ObservableObject
         {
             _copy.Symbols.Clear();
             CopySave();
-            Toast(CW("教学盘的跟单已被关闭 (代理或平台), 已停止跟单。已开的仓不会自动平, 请自己处理。",
+            Toast(Wording("教学盘的跟单已被关闭 (代理或平台), 已停止跟单。已开的仓不会自动平, 请自己处理。",
                      "教学盘的策略已被关闭 (代理或平台), 已停止。已开的仓不会自动平, 请自己处理。"), "#FFC107");
         }
         // 策略档案: 默认手数由你自己定 (代理没教过)。开启时若没手动设过就给 0.01 起步 — 每单固定你的手数。
